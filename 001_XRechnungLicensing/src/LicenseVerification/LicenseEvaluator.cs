@@ -55,7 +55,7 @@ public static class LicenseEvaluator
 
         // Permanent licenses skip the rollback check and have no day count. The verifier rejects a
         // permanent license that carries an expiry date.
-        if (data.LicenseType == LicenseType.Permanent)
+        if (data.LicenseType == LicenseType.Perpetual)
         {
             return new LicenseState(LicenseStatus.Active, data, "Lizenz aktiv", $"Unbefristete Lizenz für {data.LicenseeDisplayName}.", null);
         }

@@ -96,7 +96,7 @@ public sealed class LicenseVerifier
             return LicenseVerificationResult.Reject(LicenseRejection.InconsistentData, "Die Lizenz ist zeitlich begrenzt, enthält aber kein Ablaufdatum.", data);
         }
 
-        if (data.LicenseType == LicenseType.Permanent && data.ExpiresAt is not null)
+        if (data.LicenseType == LicenseType.Perpetual && data.ExpiresAt is not null)
         {
             return LicenseVerificationResult.Reject(LicenseRejection.InconsistentData, "Eine unbefristete Lizenz darf kein Ablaufdatum enthalten.", data);
         }
