@@ -192,7 +192,7 @@ public sealed class InvoiceProcessor(IFileCommitter committer = null)
             }
 
             // Warnings come only from checks with Warning status. Any warning turns the result
-            // into CompletedWithWarnings.
+            // into SuccessWithWarnings.
             warnings.AddRange(report.Checks
                 .Where(static c => c.Status == CheckStatus.Warning)
                 .Select(static c => c.Title + ": " + c.Summary));
@@ -200,7 +200,7 @@ public sealed class InvoiceProcessor(IFileCommitter committer = null)
             Report(progress, ProcessingPhase.Completed, 1.0, "Fertig");
             return new ProcessingOutcome
             {
-                Status = warnings.Count > 0 ? ProcessingStatus.CompletedWithWarnings : ProcessingStatus.Completed,
+                Status = warnings.Count > 0 ? ProcessingStatus.SuccessWithWarnings : ProcessingStatus.Success,
                 OutputPath = outputPath,
                 OutputSize = outputSize,
                 OutputSha256 = finalHash,

@@ -24,8 +24,8 @@ public sealed record ProcessingOutcome
     public IReadOnlyList<string> Warnings { get; init; } = [];
 
     /// <summary>
-    /// A skipped duplicate counts as success too, so callers testing IsSuccess treat it as a
-    /// completed run, not a failure.
+    /// A saved file with warnings and a skipped duplicate count as success too, so callers testing
+    /// IsSuccess treat them as a completed run, not a failure.
     /// </summary>
-    public bool IsSuccess => Status is ProcessingStatus.Success or ProcessingStatus.DuplicateSkipped;
+    public bool IsSuccess => Status is ProcessingStatus.Success or ProcessingStatus.SuccessWithWarnings or ProcessingStatus.DuplicateSkipped;
 }
