@@ -19,10 +19,10 @@ internal sealed class TestFolder : IDisposable
         return target;
     }
 
-    public string WritePdf(string name, int pages = 1, string trailerExtra = "")
+    public string WritePdf(string name, int pages = 1, string trailerExtra = "", bool brokenXref = false)
     {
         var target = File(name);
-        System.IO.File.WriteAllBytes(target, TestFiles.Pdf(pages, trailerExtra));
+        System.IO.File.WriteAllBytes(target, TestFiles.Pdf(pages, trailerExtra, brokenXref));
         return target;
     }
 
@@ -31,8 +31,8 @@ internal sealed class TestFolder : IDisposable
 
 internal static class TestFiles
 {
-    /// <summary>A minimal PDF with a classic xref table; each page draws its number.</summary>
-    public static byte[] Pdf(int pages = 1, string trailerExtra = "")
+    /// <summary>A minimal PDF with a classic xref table (or a wrong startxref); each page draws its number.</summary>
+    public static byte[] Pdf(int pages = 1, string trailerExtra = "", bool brokenXref = false)
     {
         var objects = new List<string>
         {
@@ -61,7 +61,7 @@ internal static class TestFiles
             text.Append($"{offset:D10} 00000 n \n");
         }
 
-        text.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R {trailerExtra}>>\nstartxref\n{xref}\n%%EOF\n");
+        text.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R {trailerExtra}>>\nstartxref\n{(brokenXref ? 7 : xref)}\n%%EOF\n");
         return Encoding.ASCII.GetBytes(text.ToString());
     }
 }

@@ -1,4 +1,5 @@
 using System.Buffers;
+using System.Buffers.Binary;
 using System.Globalization;
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -713,5 +714,154 @@ internal sealed class PdfParser(byte[] data, int position, int end = -1)
 
         var found = data.AsSpan(start, end - start).LastIndexOf(pattern);
         return found < 0 ? -1 : start + found;
+    }
+}
+
+/// <summary>
+/// Schreibt eine inkrementelle Aktualisierung (ISO 32000-1:2008, § 7.5.6): die Originaldatei
+/// unverändert, danach neue und ersetzte Objekte, ein neuer Querverweisabschnitt und ein Trailer
+/// mit <c>/Prev</c>. Nach einer Wiederherstellung entsteht ein vollständiger Querverweis-Stream.
+/// </summary>
+internal sealed class PdfWriter
+{
+    private readonly PdfFile _file;
+    private readonly PdfOutput _output = new();
+    private readonly SortedDictionary<int, (long Offset, int Generation)> _written = [];
+    private int _nextNumber;
+
+    public PdfWriter(PdfFile file)
+    {
+        _file = file;
+        _nextNumber = file.Size;
+        _output.Write(file.Data);
+        if (file.Data.Length > 0 && file.Data[^1] is not ((byte)'\n' or (byte)'\r'))
+        {
+            _output.Write("\n");
+        }
+    }
+
+    /// <summary>Hängt ein neues indirektes Objekt an.</summary>
+    public PdfReference Add(PdfObject value)
+    {
+        var reference = new PdfReference(_nextNumber++, 0);
+        Replace(reference.Number, reference.Generation, value);
+        return reference;
+    }
+
+    /// <summary>Schreibt eine neue Fassung eines vorhandenen Objekts.</summary>
+    public void Replace(int number, int generation, PdfObject value)
+    {
+        _written[number] = (_output.Length, generation);
+        _output.Write($"{number} {generation} obj\n");
+        _output.Write(value);
+        _output.Write("\nendobj\n");
+    }
+
+    /// <summary>Schreibt Querverweise und Trailer und liefert die vollständige neue Datei.</summary>
+    public byte[] Finish()
+    {
+        var trailer = new PdfDictionary();
+        foreach (var key in new[] { "Root", "Info", "ID" })
+        {
+            if (_file.Trailer.Get(key) is { } value)
+            {
+                trailer.Set(key, value);
+            }
+        }
+
+        if (!_file.Reconstructed)
+        {
+            trailer.Set("Prev", new PdfNumber(_file.LastXrefOffset));
+        }
+
+        if (_file.LastXrefIsStream)
+        {
+            WriteXrefStream(trailer);
+        }
+        else
+        {
+            WriteXrefTable(trailer);
+        }
+
+        return _output.ToArray();
+    }
+
+    private void WriteXrefTable(PdfDictionary trailer)
+    {
+        long offset = _output.Length;
+        _output.Write("xref\n");
+        foreach (var (first, count) in Runs(_written.Keys))
+        {
+            _output.Write($"{first} {count}\n");
+            for (var number = first; number < first + count; number++)
+            {
+                var (position, generation) = _written[number];
+                _output.Write($"{position:D10} {generation:D5} n \n");
+            }
+        }
+
+        trailer.Set("Size", new PdfNumber(_nextNumber));
+        _output.Write("trailer\n");
+        _output.Write(trailer);
+        _output.Write($"\nstartxref\n{offset}\n%%EOF\n");
+    }
+
+    private void WriteXrefStream(PdfDictionary dictionary)
+    {
+        // Rows of type (1 byte), field 2 (4 bytes) and field 3 (2 bytes), as /W [1 4 2] says.
+        var rows = new SortedDictionary<int, (byte Type, long Field2, int Field3)>();
+        if (_file.Reconstructed)
+        {
+            rows[0] = (0, 0, 65535);
+            foreach (var (number, entry) in _file.Xref)
+            {
+                rows[number] = entry.Compressed ? ((byte)2, entry.StreamNumber, entry.IndexInStream) : ((byte)1, entry.Offset, entry.Generation);
+            }
+        }
+
+        foreach (var (number, (position, generation)) in _written)
+        {
+            rows[number] = (1, position, generation);
+        }
+
+        var streamNumber = _nextNumber++;
+        long offset = _output.Length;
+        rows[streamNumber] = (1, offset, 0);
+
+        var data = new byte[rows.Count * 7];
+        var row = 0;
+        foreach (var (type, field2, field3) in rows.Values)
+        {
+            data[row] = type;
+            BinaryPrimitives.WriteUInt32BigEndian(data.AsSpan(row + 1, 4), checked((uint)field2));
+            BinaryPrimitives.WriteUInt16BigEndian(data.AsSpan(row + 5, 2), checked((ushort)field3));
+            row += 7;
+        }
+
+        dictionary.Set("Type", new PdfName("XRef"));
+        dictionary.Set("Size", new PdfNumber(_nextNumber));
+        dictionary.Set("W", new PdfArray([new PdfNumber(1), new PdfNumber(4), new PdfNumber(2)]));
+        dictionary.Set("Index", new PdfArray(Runs(rows.Keys).SelectMany(r => new PdfObject[] { new PdfNumber(r.First), new PdfNumber(r.Count) }).ToList()));
+        Replace(streamNumber, 0, new PdfStream(dictionary, data));
+        _output.Write($"startxref\n{offset}\n%%EOF\n");
+    }
+
+    /// <summary>Zusammenhängende Objektnummern als (erste Nummer, Anzahl).</summary>
+    private static List<(int First, int Count)> Runs(IEnumerable<int> sortedNumbers)
+    {
+        var runs = new List<(int First, int Count)>();
+        foreach (var number in sortedNumbers)
+        {
+            if (runs.Count > 0 && runs[^1].First + runs[^1].Count == number)
+            {
+                runs[^1] = (runs[^1].First, runs[^1].Count + 1);
+            }
+            else
+            {
+                runs.Add((number, 1));
+            }
+        }
+
+        return runs;
     }
 }
