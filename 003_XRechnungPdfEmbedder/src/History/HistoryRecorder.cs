@@ -73,7 +73,7 @@ public sealed class HistoryRecorder
             {
                 ProcessingStatus.Success => deletion.Status is DeletionStatus.PartiallyDeleted or DeletionStatus.Failed
                     ? HistoryResult.SuccessWithWarnings : HistoryResult.Success,
-                ProcessingStatus.Warnings => HistoryResult.SuccessWithWarnings,
+                ProcessingStatus.SuccessWithWarnings => HistoryResult.SuccessWithWarnings,
                 ProcessingStatus.Cancelled => HistoryResult.Cancelled,
                 _ => HistoryResult.Failed,
             },
@@ -93,7 +93,7 @@ public sealed class HistoryRecorder
 
         if (outcome.Report is { } report)
         {
-            entry.Errors.AddRange(report.Checks.Where(c => c.Status == CheckStatus.Error).Select(c => c.Title + ": " + c.Summary));
+            entry.Errors.AddRange(report.Checks.Where(c => c.Status == CheckStatus.Failed).Select(c => c.Title + ": " + c.Summary));
         }
 
         entry.Warnings.AddRange(outcome.Warnings);

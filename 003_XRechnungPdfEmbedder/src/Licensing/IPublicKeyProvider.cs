@@ -1,4 +1,3 @@
-using XRechnung.Suite.Licensing;
 
 namespace XRechnung.PdfEmbedder.Licensing;
 

@@ -76,7 +76,8 @@ public sealed class LicenseService
                 LicenseStatus.Invalid,
                 null,
                 "Kein Herstellerschlüssel",
-                "Diese Programmversion enthält keinen Herstellerschlüssel und kann keine Lizenzen prüfen. Bitte installieren Sie das vom Hersteller bereitgestellte Kunden-Setup.");
+                "Diese Programmversion enthält keinen Herstellerschlüssel und kann keine Lizenzen prüfen. Bitte installieren Sie das vom Hersteller bereitgestellte Kunden-Setup.",
+                null);
             // Raised on every call here, even if the state was already this one.
             RaiseChanged();
             return State;
@@ -315,4 +316,27 @@ public sealed class NoMachineIdentity : IMachineIdentitySource
 public sealed class FixedMachineIdentity(string identifier) : IMachineIdentitySource
 {
     public string? TryGetMachineIdentifier() => identifier;
+}
+
+/// <summary>Die Windows-Rechnerkennung (<c>HKLM\SOFTWARE\Microsoft\Cryptography\MachineGuid</c>); ohne sie wird die Ausweich-Kennung verwendet.</summary>
+public sealed class WindowsMachineIdentity : IMachineIdentitySource
+{
+    public string? TryGetMachineIdentifier()
+    {
+        if (!OperatingSystem.IsWindows())
+        {
+            return null;
+        }
+
+        try
+        {
+            using var machine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+            using var key = machine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+            return key?.GetValue("MachineGuid") as string;
+        }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+        {
+            return null;
+        }
+    }
 }

@@ -25,3 +25,31 @@ public enum RecycleOutcome
     Failed = 2,
     NotFound = 3,
 }
+
+/// <summary>
+/// The Windows recycle bin. A file is never deleted for good: where the recycle bin cannot be
+/// used, the file stays and the result is NotRecycled with the reason.
+/// </summary>
+public sealed class DesktopRecycleBin : IRecycleBin
+{
+    public RecycleResult MoveToRecycleBin(string path)
+    {
+        if (!File.Exists(path))
+        {
+            return new RecycleResult(RecycleOutcome.NotFound, "Die Datei ist nicht mehr vorhanden.");
+        }
+
+        try
+        {
+            Microsoft.VisualBasic.FileIO.FileSystem.DeleteFile(
+                path,
+                Microsoft.VisualBasic.FileIO.UIOption.OnlyErrorDialogs,
+                Microsoft.VisualBasic.FileIO.RecycleOption.SendToRecycleBin);
+            return new RecycleResult(RecycleOutcome.Recycled);
+        }
+        catch (Exception ex)
+        {
+            return new RecycleResult(RecycleOutcome.NotRecycled, "Der Papierkorb ist nicht verfügbar: " + ex.Message);
+        }
+    }
+}

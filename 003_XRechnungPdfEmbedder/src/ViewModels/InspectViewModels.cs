@@ -25,10 +25,10 @@ public sealed class CheckItemViewModel(
     /// </summary>
     public static StatusKind FromCheckStatus(CheckStatus status) => status switch
     {
-        CheckStatus.Ok => StatusKind.Success,
+        CheckStatus.Passed => StatusKind.Success,
         CheckStatus.Warning => StatusKind.Warning,
-        CheckStatus.Error => StatusKind.Error,
-        CheckStatus.NotChecked => StatusKind.Information,
+        CheckStatus.Failed => StatusKind.Error,
+        CheckStatus.NotRun => StatusKind.Information,
         _ => StatusKind.Neutral,
     };
 
@@ -47,7 +47,7 @@ public sealed class IssueViewModel
         // Unknown severities fall back to information.
         Status = issue.Severity switch
         {
-            IssueSeverity.Information => StatusKind.Information,
+            IssueSeverity.Info => StatusKind.Information,
             IssueSeverity.Warning => StatusKind.Warning,
             IssueSeverity.Error => StatusKind.Error,
             _ => StatusKind.Information,

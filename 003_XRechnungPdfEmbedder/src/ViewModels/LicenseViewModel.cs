@@ -77,7 +77,7 @@ public sealed class LicenseViewModel : ObservableObject
 	public LicenseStatus Status => State.Status;
 
 	/// <summary>An available trial shows as trial; a used-up one follows the regular mapping.</summary>
-	public StatusKind StatusKind => State.Status == LicenseStatus.Trial && _trial.IsAvailable
+	public StatusKind StatusKind => State.Status == LicenseStatus.None && _trial.IsAvailable
 		? StatusKind.Trial
 		: ToStatusKind(State.Status);
 
@@ -88,15 +88,15 @@ public sealed class LicenseViewModel : ObservableObject
 	/// <summary>One line for the sidebar and the status banner area.</summary>
 	public string HeaderText => State.Status switch
 	{
-		LicenseStatus.Valid => "Lizenz aktiv",
-		LicenseStatus.Licensed when State.DaysRemaining is { } days => $"Testlizenz · {Remaining(days)}",
-		LicenseStatus.Licensed => "Testlizenz",
+		LicenseStatus.Active => "Lizenz aktiv",
+		LicenseStatus.Trial when State.DaysRemaining is { } days => $"Testlizenz · {Remaining(days)}",
+		LicenseStatus.Trial => "Testlizenz",
 		LicenseStatus.ExpiringSoon when State.DaysRemaining is { } days => $"Läuft bald ab · {Remaining(days)}",
 		LicenseStatus.ExpiringSoon => "Lizenz läuft bald ab",
 		LicenseStatus.Expired => "Lizenz abgelaufen",
-		LicenseStatus.Trial => _trial.IsAvailable ? "Testversion · " + _trial.RemainingText : "Testversion aufgebraucht",
+		LicenseStatus.None => _trial.IsAvailable ? "Testversion · " + _trial.RemainingText : "Testversion aufgebraucht",
 		LicenseStatus.NotYetValid => "Lizenz noch nicht gültig",
-		LicenseStatus.SystemTimeIssue => "Systemzeit prüfen",
+		LicenseStatus.ClockRollback => "Systemzeit prüfen",
 		_ => "Lizenz ungültig",
 	};
 
@@ -134,7 +134,7 @@ public sealed class LicenseViewModel : ObservableObject
 	/// Any source other than the machine GUID is described as randomly generated and stored
 	/// locally.
 	/// </summary>
-	public string InstallationIdSource => _license.InstallationId.Source != IdSource.MachineGuid
+	public string InstallationIdSource => _license.InstallationId.Source != IdSource.MachineBound
 		? "Zufällig erzeugt und lokal gespeichert (die Windows-Rechnerkennung war nicht verfügbar)."
 		: "Aus der Windows-Rechnerkennung abgeleitet – bleibt bei Neustarts, Updates und Neuinstallation "
 			+ "der Anwendung gleich.";
@@ -169,7 +169,7 @@ public sealed class LicenseViewModel : ObservableObject
 	private void ImportFromPicker()
 	{
 		string? path = _filePicker.OpenFile(new FilePickerOptions(
-			FilterDescription: LicenseFilter, Title: "Lizenzdatei importieren"));
+			Filter: LicenseFilter, Title: "Lizenzdatei importieren"));
 		if (path is not null)
 		{
 			ImportFromPath(path);
@@ -183,14 +183,14 @@ public sealed class LicenseViewModel : ObservableObject
 	}
 
 	/// <summary>
-	/// Licensed maps to the trial look and Trial to a warning; StatusKind above overrides the
-	/// latter while trial runs remain.
+	/// A trial licence maps to the trial look and no licence (None) to a warning; StatusKind above
+	/// overrides the latter while trial runs remain.
 	/// </summary>
 	public static StatusKind ToStatusKind(LicenseStatus status) => status switch
 	{
-		LicenseStatus.Valid => StatusKind.Valid,
-		LicenseStatus.Licensed => StatusKind.Trial,
-		LicenseStatus.Trial => StatusKind.Warning,
+		LicenseStatus.Active => StatusKind.Valid,
+		LicenseStatus.Trial => StatusKind.Trial,
+		LicenseStatus.None => StatusKind.Warning,
 		LicenseStatus.ExpiringSoon => StatusKind.Warning,
 		_ => StatusKind.Error,
 	};

@@ -1,21 +1,16 @@
 using XRechnung.PdfEmbedder.Services;
 using XRechnung.Core.Common;
-using XRechnung.Core.Invoicing;
-using XRechnung.Core.Mapping;
 using XRechnung.Core.Processing;
 using XRechnung.Core.Validation;
 using XRechnung.PdfEmbedder.History;
 using XRechnung.PdfEmbedder.Processing;
 using XRechnung.PdfEmbedder.Presentation;
-using XRechnung.Suite.Licensing;
-using XRechnung.Suite.Licensing.Trial;
 using XRechnung.Suite.Logging;
 using XRechnung.Suite.Mvvm;
 using XRechnung.Suite.Persistence;
 using XRechnung.Suite.Platform;
 using XRechnung.Suite.Presentation;
 using XRechnung.Suite.Storage;
-using XRechnung.Suite.Theming;
 
 namespace XRechnung.PdfEmbedder.ViewModels;
 

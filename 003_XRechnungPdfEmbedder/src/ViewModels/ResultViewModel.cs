@@ -3,8 +3,6 @@ using XRechnung.Core.Processing;
 using XRechnung.Core.Validation;
 using XRechnung.PdfEmbedder.History;
 using XRechnung.PdfEmbedder.Processing;
-using XRechnung.Suite.Licensing.Trial;
-using XRechnung.Suite.Links;
 using XRechnung.Suite.Logging;
 using XRechnung.Suite.Mvvm;
 using XRechnung.Suite.Persistence;
@@ -58,7 +56,7 @@ public sealed class ResultViewModel
             ProcessingStatus.Cancelled =>
                 (StatusKind.Cancelled, "Abgebrochen", "Die Verarbeitung wurde abgebrochen. Es wurde keine Datei erstellt und keine Quelldatei verändert."),
             _ =>
-                (StatusKind.Failure, outcome.Error?.Title ?? "Erstellung fehlgeschlagen", outcome.Error?.Message ?? "Die XRechnung konnte nicht erstellt werden."),
+                (StatusKind.Error, outcome.Error?.Title ?? "Erstellung fehlgeschlagen", outcome.Error?.Message ?? "Die XRechnung konnte nicht erstellt werden."),
         };
 
         Status = s;
@@ -87,7 +85,7 @@ public sealed class ResultViewModel
         {
             DeletionStatus.Deleted => StatusKind.Success,
             DeletionStatus.PartiallyDeleted or DeletionStatus.Failed => StatusKind.Warning,
-            DeletionStatus.NotEnabled => StatusKind.Unknown,
+            DeletionStatus.NotEnabled => StatusKind.Neutral,
             _ => StatusKind.Cancelled,
         };
         DeletionItems = deletion.Files.Select(f =>

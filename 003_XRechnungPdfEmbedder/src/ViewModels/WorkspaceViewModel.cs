@@ -581,7 +581,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         // If the file existed, the checks show "found" as OK and "readable" as failed. Otherwise
         // only "found" appears, as failed.
         ImportChecks.Add(fileExists
-            ? new CheckItemViewModel("Datei gefunden", StatusKind.Ok, path)
+            ? new CheckItemViewModel("Datei gefunden", StatusKind.Success, path)
             : new CheckItemViewModel("Datei gefunden", StatusKind.Error, error.Message));
         if (fileExists) ImportChecks.Add(new CheckItemViewModel("Datei lesbar", StatusKind.Error, error.Message));
         InvoiceError = error;
@@ -608,19 +608,19 @@ public sealed class WorkspaceViewModel : ObservableObject
     {
         var checks = new List<CheckItemViewModel>
         {
-            new("Datei gefunden", StatusKind.Ok, analysis.FilePath, null),
-            new("Datei lesbar", StatusKind.Ok, ByteSize.Format(analysis.FileSize) + " gelesen · SHA-256 " + analysis.Sha256[..16] + "…", null),
+            new("Datei gefunden", StatusKind.Success, analysis.FilePath, null),
+            new("Datei lesbar", StatusKind.Success, ByteSize.Format(analysis.FileSize) + " gelesen · SHA-256 " + analysis.Sha256[..16] + "…", null),
         };
 
         Issue? xmlIssue = analysis.Issues.FirstOrDefault(i => i.Code.StartsWith("XML-", StringComparison.Ordinal) && i.Severity == IssueSeverity.Error);
         checks.Add(analysis.IsWellFormed
-            ? new CheckItemViewModel("Wohlgeformtes XML", StatusKind.Ok, "Die Datei ist gültiges, wohlgeformtes XML (ohne DTD, sicher eingelesen).")
+            ? new CheckItemViewModel("Wohlgeformtes XML", StatusKind.Success, "Die Datei ist gültiges, wohlgeformtes XML (ohne DTD, sicher eingelesen).")
             : new CheckItemViewModel("Wohlgeformtes XML", StatusKind.Error, xmlIssue?.Message ?? "Die Datei ist kein wohlgeformtes XML."));
         // All further checks need parsed XML.
         if (!analysis.IsWellFormed) return checks;
 
-        checks.Add(analysis.Format is DocumentFormat.UblInvoice or DocumentFormat.UblCreditNote or DocumentFormat.CiiInvoice
-            ? new CheckItemViewModel("Rechnungsformat unterstützt", StatusKind.Ok, analysis.FormatDisplayName)
+        checks.Add(analysis.Format is DocumentFormat.UblInvoice or DocumentFormat.UblCreditNote or DocumentFormat.Cii
+            ? new CheckItemViewModel("Rechnungsformat unterstützt", StatusKind.Success, analysis.FormatDisplayName)
             : new CheckItemViewModel("Rechnungsformat unterstützt", StatusKind.Error, analysis.FormatDisplayName));
 
         // Without a recognised syntax there is nothing to say about the specification, structure
@@ -633,24 +633,24 @@ public sealed class WorkspaceViewModel : ObservableObject
         // XRechnung arm, which turns every other version into a warning.
         checks.Add(analysis.Specification switch
         {
-            { IsXRechnung: true, IsSupportedXRechnungVersion: true } s => new CheckItemViewModel(specificationTitle, StatusKind.Ok, $"{s.DisplayName} ({s.CustomizationId})"),
+            { IsXRechnung: true, IsSupportedXRechnungVersion: true } s => new CheckItemViewModel(specificationTitle, StatusKind.Success, $"{s.DisplayName} ({s.CustomizationId})"),
             { IsXRechnung: true } s => new CheckItemViewModel(specificationTitle, StatusKind.Warning, $"{s.DisplayName} ({s.CustomizationId})"),
-            { Family: SpecificationFamily.PeppolBis or SpecificationFamily.EnOnly } s => new CheckItemViewModel(specificationTitle, StatusKind.Info, $"{s.DisplayName} – keine XRechnung, aber EN-16931-konforme {syntaxShort}-Rechnung."),
-            { Family: SpecificationFamily.Unknown } => new CheckItemViewModel(specificationTitle, StatusKind.Warning, "Keine Spezifikationskennung (BT-24) vorhanden."),
+            { Family: SpecificationFamily.PeppolBis or SpecificationFamily.En16931Other } s => new CheckItemViewModel(specificationTitle, StatusKind.Information, $"{s.DisplayName} – keine XRechnung, aber EN-16931-konforme {syntaxShort}-Rechnung."),
+            { Family: SpecificationFamily.Missing } => new CheckItemViewModel(specificationTitle, StatusKind.Warning, "Keine Spezifikationskennung (BT-24) vorhanden."),
             var other => new CheckItemViewModel(specificationTitle, StatusKind.Warning, "Unbekannte Kennung: " + other.CustomizationId),
         });
 
         string schemaTitle = syntax == InvoiceSyntax.Cii ? "CII-Schema (XSD)" : "UBL-Schema (XSD)";
         List<Issue> structure = analysis.Issues.Where(i => i.Code.StartsWith("STRUCT-", StringComparison.Ordinal) || i.Code == "ATT-BASE64").ToList();
         checks.Add(structure.Count == 0
-            ? new CheckItemViewModel("Rechnungsstruktur vorhanden", StatusKind.Ok, $"Pflichtangaben vorhanden, Reihenfolge entspricht dem {syntaxShort}-Schema.")
+            ? new CheckItemViewModel("Rechnungsstruktur vorhanden", StatusKind.Success, $"Pflichtangaben vorhanden, Reihenfolge entspricht dem {syntaxShort}-Schema.")
             : new CheckItemViewModel("Rechnungsstruktur vorhanden", StatusKind.Error, structure[0].Message, structure.Select(s => s.Message).ToList()));
 
         if (schema is not null)
         {
             // The fatal error, if any, is listed first; empty entries are dropped.
             checks.Add(schema.IsValid
-                ? new CheckItemViewModel(schemaTitle, StatusKind.Ok, syntax == InvoiceSyntax.Cii ? "Gültig gegen das offizielle UN/CEFACT-CII-Schema D16B." : "Gültig gegen das offizielle UBL-2.1-Schema.")
+                ? new CheckItemViewModel(schemaTitle, StatusKind.Success, syntax == InvoiceSyntax.Cii ? "Gültig gegen das offizielle UN/CEFACT-CII-Schema D16B." : "Gültig gegen das offizielle UBL-2.1-Schema.")
                 : new CheckItemViewModel(schemaTitle, StatusKind.Warning,
                     $"Die Ausgangsrechnung ist nicht vollständig schemakonform ({schema.TotalErrorCount} Meldung(en)). " +
                     "Anhänge können eingebettet werden; die bestehenden Abweichungen bleiben unverändert.",
@@ -666,7 +666,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             : Display.Count(embeddedCount, "eingebettetes Dokument", "eingebettete Dokumente") +
               (referencedCount > 0 ? ", " + Display.Count(referencedCount, "weitere Dokumentreferenz", "weitere Dokumentreferenzen") : string.Empty) +
               " – bleiben unverändert erhalten.";
-        checks.Add(new CheckItemViewModel("Vorhandene Dokumente", StatusKind.Info, documentsState));
+        checks.Add(new CheckItemViewModel("Vorhandene Dokumente", StatusKind.Information, documentsState));
         return checks;
     }
 
@@ -920,7 +920,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                 ? StepState.Current
                 : completed
                     ? StepState.Completed
-                    : StepState.Pending;
+                    : StepState.Upcoming;
             step.IsEnabled = CanEnterStep(stepNumber);
         }
         NextCommand.NotifyCanExecuteChanged();
@@ -1029,7 +1029,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                     Title = "Lizenz erforderlich",
                     Message = $"{license.Title}. {license.Message} Die {3} Erstellungen der Testversion sind verbraucht.",
                     Kind = DialogKind.Warning,
-                    Buttons = new[] { new DialogButton("Zur Lizenzverwaltung", "license", IsDefault: true), new DialogButton("Schließen", "cancel", IsCancel: true) },
+                    Buttons = new[] { new DialogButton("Zur Lizenzverwaltung", "license", IsPrimary: true), new DialogButton("Schließen", "cancel", IsCancel: true) },
                 }).Is("license"))
                 {
                     _navigate(AppPage.License);
@@ -1041,7 +1041,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             {
                 Title = "Testversion – mit Wasserzeichen erstellen?",
                 Message = $"Es ist keine gültige Lizenz vorhanden ({license.Title}). Das Programm arbeitet als Testversion: {_d.Trial.RemainingText}.",
-                Kind = DialogKind.Info,
+                Kind = DialogKind.Information,
                 Items = new[]
                 {
                     "Jede Seite der eingebetteten PDF-Dateien erhält ein deutlich sichtbares Wasserzeichen „TESTVERSION“.",
@@ -1051,7 +1051,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                 },
                 Buttons = new[]
                 {
-                    new DialogButton("Mit Wasserzeichen erstellen", "trial", IsDefault: true),
+                    new DialogButton("Mit Wasserzeichen erstellen", "trial", IsPrimary: true),
                     new DialogButton("Zur Lizenzverwaltung", "license"),
                     new DialogButton("Abbrechen", "cancel", IsCancel: true),
                 },
@@ -1101,8 +1101,8 @@ public sealed class WorkspaceViewModel : ObservableObject
                     Kind = DialogKind.Warning,
                     Buttons = new[]
                     {
-                        new DialogButton("Neuen Namen verwenden", "rename", IsDefault: true),
-                        new DialogButton("Ersetzen", "replace", IsDestructive: true),
+                        new DialogButton("Neuen Namen verwenden", "rename", IsPrimary: true),
+                        new DialogButton("Ersetzen", "replace", IsDanger: true),
                         new DialogButton("Abbrechen", "cancel", IsCancel: true),
                     },
                 });
@@ -1303,7 +1303,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                 Items = protectedTrail.Select(s => s).ToList(),
                 Buttons = new[]
                 {
-                    new DialogButton("In den Papierkorb verschieben", "yes", IsDefault: true, IsDestructive: true),
+                    new DialogButton("In den Papierkorb verschieben", "yes", IsPrimary: true, IsDanger: true),
                     new DialogButton("Dateien behalten", "no", IsCancel: true),
                 },
             });
@@ -1313,7 +1313,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         }
 
         DeletionReport report = _d.Deletion.DeleteSources(protectedTrail);
-        foreach (FileDeletionResult file in report.Files.Where(f => f.Outcome is RecycleOutcome.Failed or RecycleOutcome.Blocked))
+        foreach (FileDeletionResult file in report.Files.Where(f => f.Outcome is RecycleOutcome.Failed or RecycleOutcome.NotRecycled))
         {
             _d.Logger.Warning("Quelldatei nicht gelöscht: " + Path.GetFileName(file.Path) + " – " + file.Message);
         }
