@@ -22,7 +22,7 @@ internal sealed class TestFolder : IDisposable
     public string WritePdf(string name, int pages = 1, string trailerExtra = "", bool brokenXref = false)
     {
         var target = File(name);
-        System.IO.File.WriteAllBytes(target, TestFiles.Pdf(pages, trailerExtra, brokenXref));
+        System.IO.File.WriteAllBytes(target, TestFiles.Pdf(pages, trailerExtra, brokenXref, name));
         return target;
     }
 
@@ -31,8 +31,8 @@ internal sealed class TestFolder : IDisposable
 
 internal static class TestFiles
 {
-    /// <summary>A minimal PDF with a classic xref table (or a wrong startxref); each page draws its number.</summary>
-    public static byte[] Pdf(int pages = 1, string trailerExtra = "", bool brokenXref = false)
+    /// <summary>A minimal PDF with a classic xref table (or a wrong startxref); each page draws the label and its number.</summary>
+    public static byte[] Pdf(int pages = 1, string trailerExtra = "", bool brokenXref = false, string label = "PDF")
     {
         var objects = new List<string>
         {
@@ -41,7 +41,7 @@ internal static class TestFiles
         };
         for (var i = 0; i < pages; i++)
         {
-            var content = $"BT 72 720 Td (Seite {i + 1}) Tj ET";
+            var content = $"BT 72 720 Td ({label} Seite {i + 1}) Tj ET";
             objects.Add($"<< /Type /Page /Parent 2 0 R /Contents {4 + 2 * i} 0 R /Resources << >> >>");
             objects.Add($"<< /Length {content.Length} >>\nstream\n{content}\nendstream");
         }

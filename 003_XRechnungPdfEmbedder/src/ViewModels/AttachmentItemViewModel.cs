@@ -19,6 +19,8 @@ public sealed class AttachmentItemViewModel : ObservableObject
     public AttachmentItemViewModel(string sourcePath, Action<AttachmentItemViewModel> remove, Action<AttachmentItemViewModel, int> move)
     {
         SourcePath = sourcePath;
+        // The workspace replaces this with a unique embedding name once the file is checked.
+        _fileName = Path.GetFileName(sourcePath);
         RemoveCommand = new RelayCommand(() => remove(this));
         MoveUpCommand = new RelayCommand(() => move(this, -1), () => CanMoveUp);
         MoveDownCommand = new RelayCommand(() => move(this, 1), () => CanMoveDown);

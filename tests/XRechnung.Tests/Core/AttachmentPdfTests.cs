@@ -122,7 +122,7 @@ public sealed class AttachmentPdfTests
         {
             var contents = (PdfArray)pages[i].Dictionary.Get("Contents")!;
             var text = string.Concat(contents.Items.Select(c => Encoding.ASCII.GetString(file.Decode((PdfStream)file.Resolve(c)!))));
-            Assert.Contains($"(Seite {i + 1}) Tj", text);
+            Assert.Contains($"(a.pdf Seite {i + 1}) Tj", text);
             Assert.Contains("(TESTVERSION) Tj", text);
             Assert.NotNull(file.ResolveDictionary(pages[i].Resources.Get("Font"))!.Get("XRPEWatermark"));
         }
