@@ -287,8 +287,10 @@ public sealed class InstallEngine
     /// </summary>
     public void RemoveUserData()
     {
-        if (Directory.Exists(_product.UserDataDirectory))
-            Directory.Delete(_product.UserDataDirectory, recursive: true);
+        // UserDataDirectory is relative to LocalApplicationData; Path.Combine keeps a rooted value.
+        var directory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), _product.UserDataDirectory);
+        if (Directory.Exists(directory))
+            Directory.Delete(directory, recursive: true);
     }
 
     /// <summary>

@@ -101,7 +101,7 @@ public sealed record ProductDescriptor
     /// </summary>
     internal string InstallDirectory(InstallScope scope) => scope switch
     {
-        InstallScope.CurrentUser => Path.Combine(
+        InstallScope.User => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Programs", InstallFolderName),
         _ => Path.Combine(

@@ -121,7 +121,7 @@ public static class SetupBootstrapper
         // With --result-file the outcome is also written there; otherwise the process exit code
         // is the only status.
         var scope = string.Equals(ValueAfter(args, "--scope"), "user", StringComparison.OrdinalIgnoreCase)
-            ? InstallScope.CurrentUser : InstallScope.AllUsers;
+            ? InstallScope.User : InstallScope.Machine;
         try
         {
             // The prerequisite runs before the terms check, so it is installed even when the run
@@ -266,7 +266,7 @@ public static class SetupBootstrapper
         }
         // Machine-scope installations require elevation; elevate a
         // helper of the setup instead of failing on access denied.
-        if (existing.Scope == InstallScope.AllUsers && !InstallEngine.IsElevated())
+        if (existing.Scope == InstallScope.Machine && !InstallEngine.IsElevated())
         {
             return RemoveProgramElevated(existing, product);
         }

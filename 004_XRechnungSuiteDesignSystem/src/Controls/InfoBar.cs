@@ -9,7 +9,7 @@ namespace XRechnung.Suite.DesignSystem.Controls;
 /// <see cref="Status"/>. Das Aussehen kommt aus <c>DesignSystem.xaml</c>; ein leerer Titel wird
 /// ausgeblendet.
 /// </summary>
-public class InfoBar : Control
+public sealed class InfoBar : Control
 {
     public static readonly DependencyProperty StatusProperty =
         DependencyProperty.Register(nameof(Status), typeof(StatusKind), typeof(InfoBar), new PropertyMetadata(StatusKind.Neutral));
@@ -19,11 +19,6 @@ public class InfoBar : Control
 
     public static readonly DependencyProperty MessageProperty =
         DependencyProperty.Register(nameof(Message), typeof(string), typeof(InfoBar), new PropertyMetadata(null));
-
-    static InfoBar()
-    {
-        DefaultStyleKeyProperty.OverrideMetadata(typeof(InfoBar), new FrameworkPropertyMetadata(typeof(InfoBar)));
-    }
 
     public StatusKind Status
     {
