@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace XRechnung.PdfEmbedder.Shell.Views;
+
+/// <summary>Seite des Hauptfensters; alle Angaben kommen aus dem View-Model.</summary>
+public partial class LicenseView : UserControl
+{
+    public LicenseView() => InitializeComponent();
+}
