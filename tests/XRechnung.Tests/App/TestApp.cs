@@ -8,29 +8,25 @@ namespace XRechnung.Tests.App;
 internal sealed class ScriptedDialogs : IDialogService
 {
     public Queue<string> Answers { get; } = new();
-    public bool CheckboxChecked { get; set; }
     public List<DialogRequest> Requests { get; } = [];
 
     public DialogResponse Show(DialogRequest request)
     {
         Requests.Add(request);
         var value = Answers.Count > 0 ? Answers.Dequeue() : request.Buttons.FirstOrDefault(b => b.IsCancel)?.Value ?? "ok";
-        return new DialogResponse(value, CheckboxChecked);
+        return new DialogResponse(value, false);
     }
 }
 
-/// <summary>File picker double returning the files a test sets.</summary>
+/// <summary>File picker double: the save target a test sets; every other choice is cancelled.</summary>
 internal sealed class TestFilePicker : IFilePickerService
 {
-    public string? File { get; set; }
-    public List<string> Files { get; } = [];
     public string? SaveTarget { get; set; }
-    public string? Folder { get; set; }
 
-    public string? OpenFile(FilePickerOptions options) => File;
-    public IReadOnlyList<string> OpenFiles(FilePickerOptions options) => Files;
+    public string? OpenFile(FilePickerOptions options) => null;
+    public IReadOnlyList<string> OpenFiles(FilePickerOptions options) => [];
     public string? SaveFile(FilePickerOptions options) => SaveTarget;
-    public string? PickFolder(string title, string? initialDirectory) => Folder;
+    public string? PickFolder(string title, string? initialDirectory) => null;
 }
 
 internal sealed class TestShell : IShellService
@@ -42,11 +38,10 @@ internal sealed class TestShell : IShellService
 
 internal sealed class TestClipboard : IClipboardService
 {
-    public string? Text { get; set; }
-    public List<string> Files { get; } = [];
+    public string? Text { get; private set; }
     public void SetText(string text) => Text = text;
     public string? TryGetText() => Text;
-    public IReadOnlyList<string> TryGetFileDropList() => Files;
+    public IReadOnlyList<string> TryGetFileDropList() => [];
 }
 
 internal sealed class TestTheme : IThemeService
