@@ -30,6 +30,7 @@ public partial class SetupWindow : Window
             ProductIcon.Visibility = Visibility.Collapsed;
         }
 
-        Closed += (_, _) => Application.Current?.Shutdown(_viewModel.Page == SetupPage.Done ? 0 : 1);
+        // Beim Schließen setzen: Nach "Closed" hat WPF das Beenden mit Code 0 bereits begonnen.
+        Closing += (_, _) => Application.Current?.Shutdown(_viewModel.Page == SetupPage.Done ? 0 : 1);
     }
 }

@@ -28,6 +28,7 @@ public static class AppServicesFactory
         AppDataPaths? paths = null)
     {
         paths ??= new AppDataPaths();
+        paths.EnsureCreated();
         var logger = new FileAppLogger(paths.LogFile);
         var clock = new SystemClock();
         var settings = new SettingsService(paths.SettingsFile, logger);

@@ -924,6 +924,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             step.IsEnabled = CanEnterStep(stepNumber);
         }
         NextCommand.NotifyCanExecuteChanged();
+        BackCommand.NotifyCanExecuteChanged();
         GoToStepCommand.NotifyCanExecuteChanged();
     }
 

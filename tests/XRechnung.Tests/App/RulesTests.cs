@@ -184,8 +184,11 @@ public sealed class RulesTests
         Assert.False(workspace.Steps[1].IsEnabled);
 
         await app.PrepareAsync("ubl-invoice.xml");
+        var backEnabled = false;
+        workspace.BackCommand.CanExecuteChanged += (_, _) => backEnabled = workspace.BackCommand.CanExecute(null);
         workspace.NextCommand.Execute(null);
         Assert.Equal(WorkspaceStep.AddAttachments, workspace.CurrentStep);
+        Assert.True(backEnabled);
         Assert.False(workspace.NextCommand.CanExecute(null));
         workspace.GoToStepCommand.Execute("3");
         Assert.Equal(WorkspaceStep.AddAttachments, workspace.CurrentStep);

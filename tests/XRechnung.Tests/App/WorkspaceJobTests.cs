@@ -70,6 +70,23 @@ public sealed class WorkspaceJobTests
     }
 
     [Fact]
+    public async Task A_fresh_data_folder_keeps_the_installation_id_and_the_trial_count_after_a_restart()
+    {
+        using var app = await new TestApp().StartAsync();
+        var id = app.Services.License.InstallationId.Id;
+        await app.PrepareAsync("ubl-invoice.xml", "a.pdf");
+        app.Workspace.GoToStep(WorkspaceStep.CreateInvoice);
+        app.Dialogs.Answers.Enqueue("trial");
+        await app.Workspace.CreateAsync();
+        Assert.True(app.Workspace.Result!.IsSuccess);
+
+        var restarted = await new TestApp(app.Folder).StartAsync();
+
+        Assert.Equal(id, restarted.Services.License.InstallationId.Id);
+        Assert.Equal("Testversion – noch 2 von 3 Erstellungen", restarted.Main.License.TrialTitle);
+    }
+
+    [Fact]
     public async Task Without_licence_three_trial_creations_are_watermarked_recorded_and_then_blocked()
     {
         using var app = await new TestApp().StartAsync();
