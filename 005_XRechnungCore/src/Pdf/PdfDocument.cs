@@ -59,6 +59,7 @@ internal sealed class PdfFile
     private const int MaxResolveDepth = 32;
 
     private readonly Dictionary<int, XrefEntry> _xref = [];
+    private readonly List<int> _freed = [];
     private readonly Dictionary<int, PdfObject?> _cache = [];
     private readonly Dictionary<int, (byte[] Data, int First, int[] Numbers, int[] Offsets)> _objectStreams = [];
 
@@ -155,6 +156,15 @@ internal sealed class PdfFile
                 ReadXrefSection(streamOffset, out _);
             }
 
+            // Freie Einträge gelten erst nach dem Zusatzverweis, der sie im Hybrid-Format belegt;
+            // als Eintrag ohne Position halten sie ältere Abschnitte davon ab, das Objekt zurückzuholen.
+            foreach (var number in _freed)
+            {
+                _xref.TryAdd(number, new XrefEntry(false, -1, 0, 0, 0));
+            }
+
+            _freed.Clear();
+
             offset = trailer.Get("Prev") is PdfNumber prev && prev.TryGetInt(out var prevOffset)
                 ? prevOffset
                 : -1;
@@ -210,6 +220,10 @@ internal sealed class PdfFile
                 {
                     _xref[number] = new XrefEntry(false, position, generation, 0, 0);
                 }
+                else if (type == "f" && number > 0)
+                {
+                    _freed.Add(number);
+                }
                 else if (type != "n" && type != "f")
                 {
                     throw new PdfSyntaxException("Ungültiger Eintrag in der Querverweistabelle.");
@@ -259,6 +273,10 @@ internal sealed class PdfFile
                 else if (type == 2)
                 {
                     _xref[objectNumber] = new XrefEntry(true, 0, 0, (int)field2, (int)field3);
+                }
+                else if (type == 0)
+                {
+                    _freed.Add(objectNumber);
                 }
             }
         }

@@ -54,6 +54,7 @@ public sealed class InvoiceSchemaValidator
         var errors = new List<SchemaValidationMessage>();
         var warnings = new List<SchemaValidationMessage>();
         int totalErrors = 0;
+        bool schemaGap = false;
 
         var settings = SecureXml.CreateReaderSettings();
         settings.ValidationType = ValidationType.Schema;
@@ -64,7 +65,8 @@ public sealed class InvoiceSchemaValidator
             XmlSchemaValidationFlags.AllowXmlAttributes;
 
         // Every error is counted, but at most 50 errors and 50 warnings are kept. For example, 120
-        // errors give 50 entries and a TotalErrorCount of 120. Warnings are never counted.
+        // errors give 50 entries and a TotalErrorCount of 120. Warnings are never counted; a
+        // schema-gap warning is noted even when the cap drops it.
         settings.ValidationEventHandler += (_, e) =>
         {
             var message = new SchemaValidationMessage(
@@ -77,9 +79,11 @@ public sealed class InvoiceSchemaValidator
                 totalErrors++;
                 if (errors.Count < MaxReportedMessages) errors.Add(message);
             }
-            else if (warnings.Count < MaxReportedMessages)
+            else
             {
-                warnings.Add(message);
+                schemaGap |= e.Message.Contains("schema information", StringComparison.OrdinalIgnoreCase)
+                             || e.Message.Contains("Schemainformation", StringComparison.OrdinalIgnoreCase);
+                if (warnings.Count < MaxReportedMessages) warnings.Add(message);
             }
         };
 
@@ -107,9 +111,6 @@ public sealed class InvoiceSchemaValidator
 
         // Fehlt das Schema eines referenzierten Namensraums, meldet .NET das nur als
         // Warnung. Für die Schlussbewertung werten wir das als nicht bestanden.
-        bool schemaGap = warnings.Any(w => w.Message.Contains("schema information", StringComparison.OrdinalIgnoreCase)
-                                        || w.Message.Contains("Schemainformation", StringComparison.OrdinalIgnoreCase));
-
         // Any number of schema-gap warnings adds exactly one to the total.
         return new SchemaValidationResult(
             totalErrors == 0 && !schemaGap,

@@ -13,7 +13,7 @@ namespace XRechnung.Core.XmlProcessing;
 internal static class SecureXml
 {
     /// <summary>Maximale Zeichenzahl eines XML-Dokuments (Schutz gegen übergroße Eingaben).</summary>
-    public const long MaxCharactersInDocument = 2147483648L;
+    public const long MaxCharactersInDocument = 100L * 1024 * 1024;
 
     /// <summary>Einstellungen für die Dokumentverarbeitung.</summary>
     public static XmlReaderSettings CreateReaderSettings() => new()

@@ -69,6 +69,26 @@ public sealed class InvoiceAnalysisTests
     }
 
     [Fact]
+    public void Invoice_over_the_size_limit_is_refused()
+    {
+        using var folder = new TestFolder();
+        var path = folder.File("gross.xml");
+        var parts = File.ReadAllText(folder.CopyData("ubl-invoice.xml")).Split("</cbc:DocumentDescription>");
+        using (var writer = new StreamWriter(path))
+        {
+            writer.Write(parts[0] + "</cbc:DocumentDescription><cac:Attachment><cbc:EmbeddedDocumentBinaryObject mimeCode=\"application/pdf\" filename=\"gross.pdf\">JVBERi0x");
+            var chunk = new string('A', 1024 * 1024);
+            for (var i = 0; i < 101; i++) writer.Write(chunk);
+            writer.Write("</cbc:EmbeddedDocumentBinaryObject></cac:Attachment>" + parts[1]);
+        }
+
+        var analysis = new InvoiceAnalyzer().Analyze(path);
+
+        Assert.Contains(analysis.Issues, i => i.Severity == IssueSeverity.Error);
+        Assert.False(analysis.CanEmbed);
+    }
+
+    [Fact]
     public void Schema_check_passes_a_valid_file_and_reports_a_schema_error_with_its_line()
     {
         using var folder = new TestFolder();
