@@ -245,7 +245,7 @@ public sealed class InvoiceAnalyzer
         long tickCounter = 0;
         ReferenceBuilder? reference = null;
 
-        string lineTokenSuffix = structure.Kind == UblDocumentKind.Invoice ? "cac:InvoiceLine" : "cac:CreditNoteLine";
+        string lineToken = structure.Kind == UblDocumentKind.Invoice ? "cac:InvoiceLine" : "cac:CreditNoteLine";
 
         // This moves off the root start tag. The root is never pushed, so depth-1 children see an
         // empty path.
@@ -302,7 +302,7 @@ public sealed class InvoiceAnalyzer
                             int lineNumber = (reader as IXmlLineInfo)?.LineNumber ?? 0;
                             reference = new ReferenceBuilder(++referencePosition, lineNumber);
                         }
-                        else if (token == lineTokenSuffix)
+                        else if (token == lineToken)
                         {
                             context.LineCount++;
                         }
@@ -398,16 +398,15 @@ public sealed class InvoiceAnalyzer
         ];
 
         // A required child missing from the structure yields a negative index. A negative index is
-        // never added to the set, so such an element is always reported as missing. The first
-        // tuple item is the namespace.
-        foreach ((string element, string local, string label) in required)
+        // never added to the set, so such an element is always reported as missing.
+        foreach ((string namespaceUri, string localName, string label) in required)
         {
-            int index = structure.IndexOf(element, local);
+            int index = structure.IndexOf(namespaceUri, localName);
             if (!seenIndices.Contains(index))
             {
                 context.Issues.Add(Issue.Error("STRUCT-MANDATORY",
                     $"Pflichtangabe fehlt: {label}. Die Rechnung ist unvollständig und kann nicht verarbeitet werden.",
-                    UblNamespaces.Canonical(element, local)));
+                    UblNamespaces.Canonical(namespaceUri, localName)));
             }
         }
     }

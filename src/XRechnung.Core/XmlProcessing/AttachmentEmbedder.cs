@@ -326,9 +326,9 @@ public sealed class AttachmentEmbedder
     {
         XmlReader reader = s.Reader;
         InsertionTarget target = s.Target;
-        int unitIndex = target.IndexOf(reader.NamespaceURI, reader.LocalName);
+        int childIndex = target.IndexOf(reader.NamespaceURI, reader.LocalName);
 
-        if (unitIndex < 0)
+        if (childIndex < 0)
         {
             throw new InvoiceStructureException(
                 "EMBED-UNEXPECTED",
@@ -337,7 +337,7 @@ public sealed class AttachmentEmbedder
 
         // Equal indices are allowed so that a schema element may repeat. Only going back to an
         // earlier index violates the schema order.
-        if (unitIndex < s.LastChildIndex)
+        if (childIndex < s.LastChildIndex)
         {
             throw new InvoiceStructureException(
                 "EMBED-ORDER",
@@ -351,7 +351,7 @@ public sealed class AttachmentEmbedder
         // References go in before the first child whose schema index is greater than the reference
         // index. Children with the reference index itself, which are existing references, are kept
         // in front of the new ones.
-        if (!s.Inserted && unitIndex > target.ReferenceIndex)
+        if (!s.Inserted && childIndex > target.ReferenceIndex)
         {
             // In UBL the references may not be the first root child. If no child has been seen
             // yet, the result would lack required elements.
@@ -375,7 +375,7 @@ public sealed class AttachmentEmbedder
         // preceded this child therefore stay directly in front of it, and the references follow
         // the previous child.
         FlushTrivia(s);
-        s.LastChildIndex = unitIndex;
+        s.LastChildIndex = childIndex;
     }
 
     private static void OnContainerEnd(CopyState s)
