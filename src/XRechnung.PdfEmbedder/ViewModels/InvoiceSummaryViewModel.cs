@@ -25,8 +25,8 @@ public sealed class InvoiceSummaryViewModel
 		Amount = Display.Amount(header.TaxInclusiveAmount, amountCurrency);
 		Currency = Display.Text(header.DocumentCurrencyCode);
 
-		this.FileName = analysis.FileName;
-		this.FilePath = analysis.FilePath;
+		FileName = analysis.FileName;
+		FilePath = analysis.FilePath;
 		FileSize = ByteSize.Format(analysis.FileSize);
 		Format = analysis.FormatDisplayName;
 		Specification = analysis.Specification.DisplayName;
@@ -69,7 +69,7 @@ public sealed class InvoiceSummaryViewModel
 		Fields = fields;
 
 		// Only the file size carries a raw value, so its tooltip holds the exact byte count.
-		IReadOnlyList<InvoiceField> technical =
+		TechnicalFields =
 		[
 			new("Erkanntes Format", Format, null, false),
 			new("Spezifikation", Specification, null, false),
@@ -81,7 +81,6 @@ public sealed class InvoiceSummaryViewModel
 			new("Dateiname", FileName, null, false),
 			new("Dateigröße", FileSize, ByteSize.FormatExact(analysis.FileSize), false),
 		];
-		TechnicalFields = technical;
 	}
 
 	public InvoiceAnalysis Analysis { get; }

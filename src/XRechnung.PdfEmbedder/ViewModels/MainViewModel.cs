@@ -17,12 +17,12 @@ namespace XRechnung.PdfEmbedder.ViewModels;
 /// <summary>Haupt-ViewModel: Navigation zwischen Arbeitsbereich, Verlauf, Lizenz, Einstellungen und Über.</summary>
 public sealed class MainViewModel : ObservableObject
 {
-    private readonly AppServices _s;
+    private readonly AppServices _services;
     private AppPage _currentPage;
 
     public MainViewModel(AppServices services)
     {
-        _s = services;
+        _services = services;
         Notifications = new NotificationCenter();
         License = new LicenseViewModel(services.License, services.Trial, services.Dialogs, services.FilePicker, services.Clipboard, Notifications);
         // The licence-import callback switches to the licence page first, which re-evaluates the
@@ -72,7 +72,7 @@ public sealed class MainViewModel : ObservableObject
     public RelayCommand ToggleThemeCommand { get; }
 
     public string ProductName => "XRechnung PDF Embedder";
-    public string Version => _s.AppVersion;
+    public string Version => _services.AppVersion;
     public bool IsDarkTheme => Settings.IsDarkTheme;
 
     public AppPage CurrentPage
@@ -99,27 +99,27 @@ public sealed class MainViewModel : ObservableObject
         // loaded and the licence freshly evaluated. History loads on demand, while the licence is
         // evaluated on every visit.
         if (page == AppPage.History) History.EnsureLoaded();
-        if (page == AppPage.License) _s.License.Evaluate();
+        if (page == AppPage.License) _services.License.Evaluate();
         CurrentPage = page;
     }
 
     public async Task InitializeAsync(IReadOnlyList<string> startupFiles)
     {
-        _s.Theme.Apply(_s.Settings.Current.Theme);
+        _services.Theme.Apply(_services.Settings.Current.Theme);
         // Refresh must come before the AllowsProcessing check below, which reads License.State.
-        _s.License.Refresh();
-        int purged = _s.History.ApplyRetention();
-        if (purged > 0) _s.Logger.Info($"Verlauf: {purged} Einträge gemäß Aufbewahrungsfrist entfernt.");
+        _services.License.Refresh();
+        int purged = _services.History.ApplyRetention();
+        if (purged > 0) _services.Logger.Info($"Verlauf: {purged} Einträge gemäß Aufbewahrungsfrist entfernt.");
         // A successful recovery and a failed recovery lead to the same warning.
-        if (_s.Settings.LoadState is StoreLoadState.Recovered or StoreLoadState.RecoveryFailed)
+        if (_services.Settings.LoadState is StoreLoadState.Recovered or StoreLoadState.RecoveryFailed)
             Notifications.Notify("Die Einstellungsdatei war beschädigt und wurde wiederhergestellt.", NotificationKind.Warning);
         // Without processing rights the user is warned, with the trial wording chosen by whether
         // the trial is still available.
-        if (!_s.License.State.AllowsProcessing)
+        if (!_services.License.State.AllowsProcessing)
         {
-            Notifications.Notify(_s.Trial.IsAvailable
-                ? $"{_s.License.State.Title} – Testversion: {_s.Trial.RemainingText} mit Wasserzeichen möglich."
-                : $"{_s.License.State.Title} – die Testversion ist aufgebraucht. Rechnungen können geprüft, aber erst mit gültiger Lizenz erstellt werden.",
+            Notifications.Notify(_services.Trial.IsAvailable
+                ? $"{_services.License.State.Title} – Testversion: {_services.Trial.RemainingText} mit Wasserzeichen möglich."
+                : $"{_services.License.State.Title} – die Testversion ist aufgebraucht. Rechnungen können geprüft, aber erst mit gültiger Lizenz erstellt werden.",
                 NotificationKind.Warning);
         }
 

@@ -47,7 +47,7 @@ public sealed class ResultViewModel
         // SuccessWithWarnings. Every remaining status is shown as a failure, with fallback texts
         // when no error is given.
         bool deletionProblem = deletion.Status is DeletionStatus.PartiallyDeleted or DeletionStatus.Failed;
-        (StatusKind s, string title, string message) = outcome.Status switch
+        (StatusKind status, string title, string message) = outcome.Status switch
         {
             ProcessingStatus.Success when !deletionProblem =>
                 (StatusKind.Success, "Erfolgreich erstellt", "Die neue XRechnung wurde erstellt, vollständig geprüft und gespeichert."),
@@ -59,7 +59,7 @@ public sealed class ResultViewModel
                 (StatusKind.Error, outcome.Error?.Title ?? "Erstellung fehlgeschlagen", outcome.Error?.Message ?? "Die XRechnung konnte nicht erstellt werden."),
         };
 
-        Status = s;
+        Status = status;
         Title = title;
         Message = message;
         ErrorDetails = outcome.Error?.TechnicalDetails;
@@ -108,8 +108,7 @@ public sealed class ResultViewModel
         // Outcome.Warnings unchanged. That summary then appears both in the deletion section and
         // among the warnings.
         Warnings = outcome.Warnings.ToList();
-        bool deletionTrouble = deletion.Status is DeletionStatus.PartiallyDeleted or DeletionStatus.Failed;
-        if (deletionTrouble) Warnings.Add(deletion.Summary);
+        if (deletionProblem) Warnings.Add(deletion.Summary);
     }
 
     public ProcessingOutcome Outcome { get; }

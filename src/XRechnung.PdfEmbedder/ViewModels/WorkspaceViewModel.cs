@@ -35,7 +35,7 @@ public sealed class WorkspaceViewModel : ObservableObject
     private const string XmlFilter = "XRechnung (*.xml)|*.xml|Alle Dateien (*.*)|*.*";
     private const string PdfFilter = "PDF-Dokumente (*.pdf)|*.pdf";
 
-    private readonly WorkspaceDependencies _d;
+    private readonly WorkspaceDependencies _dependencies;
     private readonly Action<AppPage> _navigate;
     private readonly InvoiceAnalyzer _analyzer = new();
     private readonly InvoiceSchemaValidator _schemaValidator = new();
@@ -72,7 +72,7 @@ public sealed class WorkspaceViewModel : ObservableObject
 
     public WorkspaceViewModel(WorkspaceDependencies dependencies, Action<AppPage> navigate)
     {
-        _d = dependencies;
+        _dependencies = dependencies;
         _navigate = navigate;
 
         BrowseInvoiceCommand = new AsyncRelayCommand(BrowseInvoiceAsync, () => !IsProcessing);
@@ -106,9 +106,9 @@ public sealed class WorkspaceViewModel : ObservableObject
         };
 
         Attachments.CollectionChanged += (_, _) => OnAttachmentsChanged();
-        _d.Settings.Changed += (_, _) => OnSettingsChanged();
-        _d.License.StateChanged += (_, _) => OnLicenseChanged();
-        _d.Trial.Changed += (_, _) => OnLicenseChanged();
+        _dependencies.Settings.Changed += (_, _) => OnSettingsChanged();
+        _dependencies.License.StateChanged += (_, _) => OnLicenseChanged();
+        _dependencies.Trial.Changed += (_, _) => OnLicenseChanged();
         UpdateSteps();
     }
 
@@ -305,18 +305,18 @@ public sealed class WorkspaceViewModel : ObservableObject
 
     public string OutputFullPath => OutputDirectory is null ? OutputFileName : System.IO.Path.Combine(OutputDirectory, OutputFileName);
 
-    public bool DeleteSourcesEnabled => _d.Settings.Current.DeleteSourcesAfterSuccess;
+    public bool DeleteSourcesEnabled => _dependencies.Settings.Current.DeleteSourcesAfterSuccess;
 
-    public bool LicenseAllowsProcessing => _d.License.State.AllowsProcessing;
-    public string LicenseHint => _d.License.State.AllowsProcessing
+    public bool LicenseAllowsProcessing => _dependencies.License.State.AllowsProcessing;
+    public string LicenseHint => _dependencies.License.State.AllowsProcessing
         ? string.Empty
-        : $"{_d.License.State.Title}: {_d.License.State.Message} Die {3} Erstellungen der Testversion sind verbraucht.";
+        : $"{_dependencies.License.State.Title}: {_dependencies.License.State.Message} Die {3} Erstellungen der Testversion sind verbraucht.";
 
-    public bool IsTrialMode => !_d.License.State.AllowsProcessing && _d.Trial.IsAvailable;
-    public bool IsBlockedWithoutLicense => !_d.License.State.AllowsProcessing && !_d.Trial.IsAvailable;
+    public bool IsTrialMode => !_dependencies.License.State.AllowsProcessing && _dependencies.Trial.IsAvailable;
+    public bool IsBlockedWithoutLicense => !_dependencies.License.State.AllowsProcessing && !_dependencies.Trial.IsAvailable;
 
     public string TrialHint =>
-        "Ohne gültige Lizenz arbeitet das Programm als Testversion (" + _d.Trial.RemainingText + "). " +
+        "Ohne gültige Lizenz arbeitet das Programm als Testversion (" + _dependencies.Trial.RemainingText + "). " +
         "Jede Seite der eingebetteten PDF-Dateien erhält ein deutlich sichtbares Wasserzeichen „TESTVERSION“; Ihre Original-PDF-Dateien bleiben unverändert.";
 
     /// <summary>
@@ -359,8 +359,8 @@ public sealed class WorkspaceViewModel : ObservableObject
 
     private async Task BrowseInvoiceAsync()
     {
-        string? path = _d.FilePicker.OpenFile(new FilePickerOptions(
-            "XRechnung auswählen", XmlFilter, InitialDirectory(_d.Settings.Current.LastInvoiceDirectory)));
+        string? path = _dependencies.FilePicker.OpenFile(new FilePickerOptions(
+            "XRechnung auswählen", XmlFilter, InitialDirectory(_dependencies.Settings.Current.LastInvoiceDirectory)));
         if (path == null) return;
         await StartFreshIfCompletedAsync();
         await LoadInvoiceAsync(path);
@@ -391,18 +391,18 @@ public sealed class WorkspaceViewModel : ObservableObject
     /// </summary>
     private async Task PasteAsync()
     {
-        IReadOnlyList<string> paths = _d.Clipboard.TryGetFileDropList();
+        IReadOnlyList<string> paths = _dependencies.Clipboard.TryGetFileDropList();
         if (paths.Count > 0)
         {
             await HandleDroppedFilesAsync(paths);
             return;
         }
 
-        string? text = _d.Clipboard.TryGetText()?.Trim();
+        string? text = _dependencies.Clipboard.TryGetText()?.Trim();
         // Multi-line text is rejected; only a single path is accepted.
         if (string.IsNullOrWhiteSpace(text) || text.Contains('\n'))
         {
-            _d.Notifications.Notify("Die Zwischenablage enthält keinen Dateipfad.", NotificationKind.Warning);
+            _dependencies.Notifications.Notify("Die Zwischenablage enthält keinen Dateipfad.", NotificationKind.Warning);
             return;
         }
         PathInput = text;
@@ -435,13 +435,13 @@ public sealed class WorkspaceViewModel : ObservableObject
             }
             else if (path.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) xmlFiles.Add(path);
             else if (path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) pdfFiles.Add(path);
-            else if (_d.ImportLicenseFile != null && path.EndsWith(".xrpelic", StringComparison.OrdinalIgnoreCase)) licenseFiles.Add(path);
+            else if (_dependencies.ImportLicenseFile != null && path.EndsWith(".xrpelic", StringComparison.OrdinalIgnoreCase)) licenseFiles.Add(path);
             else ignored.Add(Path.GetFileName(path));
         }
 
         if (ignored.Count > 0)
         {
-            _d.Notifications.Notify(
+            _dependencies.Notifications.Notify(
                 $"Nicht unterstützt und ignoriert: {string.Join(", ", ignored)}. Erlaubt sind eine XML-Rechnung, PDF-Dateien und eine Lizenzdatei (.xrpelic).",
                 NotificationKind.Warning);
         }
@@ -450,10 +450,10 @@ public sealed class WorkspaceViewModel : ObservableObject
         {
             if (licenseFiles.Count > 1)
             {
-                _d.Notifications.Notify($"Es wird genau eine Lizenzdatei importiert – „{Path.GetFileName(licenseFiles[0])}“.", NotificationKind.Warning);
+                _dependencies.Notifications.Notify($"Es wird genau eine Lizenzdatei importiert – „{Path.GetFileName(licenseFiles[0])}“.", NotificationKind.Warning);
             }
             // Only the first licence file is imported.
-            _d.ImportLicenseFile!(licenseFiles[0]);
+            _dependencies.ImportLicenseFile!(licenseFiles[0]);
         }
 
         // A licence-only drop leaves the current invoice and attachments untouched.
@@ -464,7 +464,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         await StartFreshIfCompletedAsync();
         if (xmlFiles.Count > 1)
         {
-            _d.Notifications.Notify($"Es wird immer genau eine XRechnung verarbeitet – „{Path.GetFileName(xmlFiles[0])}“ wird geladen.", NotificationKind.Warning);
+            _dependencies.Notifications.Notify($"Es wird immer genau eine XRechnung verarbeitet – „{Path.GetFileName(xmlFiles[0])}“ wird geladen.", NotificationKind.Warning);
         }
         // The invoice is loaded before the PDFs. Its load result decides whether to move to step 2
         // or to keep the PDFs waiting for an invoice.
@@ -474,7 +474,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             await AddPdfsAsync(pdfFiles);
             if (IsInvoiceLoaded) CurrentStep = WorkspaceStep.AddAttachments;
             else if (InvoiceState == InvoiceLoadState.Empty)
-                _d.Notifications.Notify("PDF-Dateien vorgemerkt – bitte jetzt die XRechnung auswählen.", NotificationKind.Info);
+                _dependencies.Notifications.Notify("PDF-Dateien vorgemerkt – bitte jetzt die XRechnung auswählen.", NotificationKind.Info);
         }
     }
 
@@ -519,7 +519,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             // A failure from a load that has since been superseded must not replace the newer
             // invoice's state with an error.
             if (version != _loadVersion) return;
-            _d.Logger.Warning("XRechnung konnte nicht gelesen werden: " + Path.GetFileName(fullPath), ex);
+            _dependencies.Logger.Warning("XRechnung konnte nicht gelesen werden: " + Path.GetFileName(fullPath), ex);
             SetInvoiceFailure(FileErrorTranslator.Translate(ex, fullPath, "XRechnung lesen"), fullPath, true);
             return;
         }
@@ -572,7 +572,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         NormalizeAttachmentNames();
         UpdateEstimates();
 
-        _d.Logger.Info($"XRechnung geladen: {analysis.FileName} ({analysis.FormatDisplayName}, {analysis.Specification.DisplayName}).");
+        _dependencies.Logger.Info($"XRechnung geladen: {analysis.FileName} ({analysis.FormatDisplayName}, {analysis.Specification.DisplayName}).");
     }
 
     private void SetInvoiceFailure(UserFacingError error, string path, bool fileExists)
@@ -674,8 +674,8 @@ public sealed class WorkspaceViewModel : ObservableObject
 
     private async Task BrowsePdfsAsync()
     {
-        IReadOnlyList<string> files = _d.FilePicker.OpenFiles(new FilePickerOptions(
-            "PDF-Anhänge auswählen", PdfFilter, InitialDirectory(_d.Settings.Current.LastPdfDirectory)));
+        IReadOnlyList<string> files = _dependencies.FilePicker.OpenFiles(new FilePickerOptions(
+            "PDF-Anhänge auswählen", PdfFilter, InitialDirectory(_dependencies.Settings.Current.LastPdfDirectory)));
         if (files.Count == 0) return;
         await StartFreshIfCompletedAsync();
         await AddPdfsAsync(files);
@@ -690,7 +690,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             try { path = Path.GetFullPath(raw); }
             catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
             {
-                _d.Notifications.Notify("Ungültiger Pfad: " + raw, NotificationKind.Warning);
+                _dependencies.Notifications.Notify("Ungültiger Pfad: " + raw, NotificationKind.Warning);
                 continue;
             }
 
@@ -698,7 +698,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             // relative paths is caught.
             if (Attachments.Any(a => PathRules.AreSamePath(a.SourcePath, path)))
             {
-                _d.Notifications.Notify($"„{Path.GetFileName(path)}“ ist bereits in der Liste.", NotificationKind.Info);
+                _dependencies.Notifications.Notify($"„{Path.GetFileName(path)}“ ist bereits in der Liste.", NotificationKind.Info);
                 continue;
             }
 
@@ -717,7 +717,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         RememberDirectory(added[0].SourcePath, (s, dir) => s.LastPdfDirectory = dir);
 
         // Prüfung jeder PDF-Datei (eher I/O-gebunden, daher parallel).
-        long max = ByteSize.FromMegabytes(_d.Settings.Current.MaxAttachmentSizeMb);
+        long max = ByteSize.FromMegabytes(_dependencies.Settings.Current.MaxAttachmentSizeMb);
         // Task.WhenAll returns results in the same order as `added`, so `results[i]` always
         // belongs to `added[i]`, whatever order the inspections finish in.
         PdfInspectionResult[] results = await Task.WhenAll(added.Select(item => PdfInspector.InspectAsync(item.SourcePath, max))).ConfigureAwait(true);
@@ -742,7 +742,7 @@ public sealed class WorkspaceViewModel : ObservableObject
 
         int rejected = added.Count(a => a.IsRejected);
         if (rejected > 0)
-            _d.Notifications.Notify(Display.Count(rejected, "Datei wurde", "Dateien wurden") + " abgelehnt – Details in der Liste.", NotificationKind.Warning);
+            _dependencies.Notifications.Notify(Display.Count(rejected, "Datei wurde", "Dateien wurden") + " abgelehnt – Details in der Liste.", NotificationKind.Warning);
     }
 
     private void RemoveAttachment(AttachmentItemViewModel item)
@@ -767,7 +767,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         // Confirmation is asked only from three items up; smaller lists are cleared at once.
         if (Attachments.Count >= 3)
         {
-            if (!_d.Dialogs.Confirm("Alle Anhänge entfernen?",
+            if (!_dependencies.Dialogs.Confirm("Alle Anhänge entfernen?",
                     $"Alle {Attachments.Count} hinzugefügten PDF-Dateien werden aus der Liste entfernt. " +
                     "Die Dateien selbst bleiben unverändert.", "Alle entfernen", "Abbrechen")) return;
         }
@@ -775,7 +775,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         // Clear raises CollectionChanged, which updates the estimates and steps. Renaming is not
         // needed for an empty list.
         Attachments.Clear();
-        _d.Notifications.Notify("Alle neuen Anhänge wurden aus der Liste entfernt.", NotificationKind.Info);
+        _dependencies.Notifications.Notify("Alle neuen Anhänge wurden aus der Liste entfernt.", NotificationKind.Info);
     }
 
     /// <summary>Vergibt Positionen und stellt eindeutige, gültige Dateinamen her.</summary>
@@ -837,7 +837,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             : OutputSizeEstimator.EstimateOutputBytes(Invoice.FileSize,
                 ready.Select(a => (a.Size, a.FileName!, a.Description)));
 
-        AppSettings settings = _d.Settings.Current;
+        AppSettings settings = _dependencies.Settings.Current;
         long max = ByteSize.FromMegabytes(settings.MaxOutputSizeMb);
         long warnThreshold = ByteSize.FromMegabytes(settings.SizeWarningMb);
 
@@ -940,7 +940,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             return;
         }
 
-        AppSettings settings = _d.Settings.Current;
+        AppSettings settings = _dependencies.Settings.Current;
         string? sourceDir = Path.GetDirectoryName(Invoice.FilePath);
         string? chosen = settings.OutputLocation switch
         {
@@ -981,7 +981,7 @@ public sealed class WorkspaceViewModel : ObservableObject
                 {
                     // The suggested unique name is only a preview. CreateAsync works it out again
                     // when saving, so it can differ if files change in between.
-                    hint = _d.Settings.Current.ExistingOutputFile == ExistingFileBehavior.CreateUniqueName
+                    hint = _dependencies.Settings.Current.ExistingOutputFile == ExistingFileBehavior.CreateUniqueName
                         ? "Eine Datei mit diesem Namen existiert bereits – es wird automatisch „" + Path.GetFileName(PathRules.MakeUniqueFilePath(full)) + "“ verwendet."
                         : "Eine Datei mit diesem Namen existiert bereits. Vor dem Ersetzen werden Sie ausdrücklich gefragt.";
                 }
@@ -996,7 +996,7 @@ public sealed class WorkspaceViewModel : ObservableObject
 
     private void BrowseOutputFolder()
     {
-        string? folder = _d.FilePicker.PickFolder("Ausgabeordner wählen", OutputDirectory);
+        string? folder = _dependencies.FilePicker.PickFolder("Ausgabeordner wählen", OutputDirectory);
         if (folder != null) OutputDirectory = folder;
     }
 
@@ -1019,13 +1019,13 @@ public sealed class WorkspaceViewModel : ObservableObject
 
         // Evaluate is called fresh instead of reading the cached State, so a licence that expired
         // since the page was shown is taken into account.
-        LicenseState license = _d.License.Evaluate();
+        LicenseState license = _dependencies.License.Evaluate();
         bool trial = false;
         if (!license.AllowsProcessing)
         {
-            if (!_d.Trial.IsAvailable)
+            if (!_dependencies.Trial.IsAvailable)
             {
-                if (_d.Dialogs.Show(new DialogRequest
+                if (_dependencies.Dialogs.Show(new DialogRequest
                 {
                     Title = "Lizenz erforderlich",
                     Message = $"{license.Title}. {license.Message} Die {3} Erstellungen der Testversion sind verbraucht.",
@@ -1038,10 +1038,10 @@ public sealed class WorkspaceViewModel : ObservableObject
                 return;
             }
 
-            DialogResponse choice = _d.Dialogs.Show(new DialogRequest
+            DialogResponse choice = _dependencies.Dialogs.Show(new DialogRequest
             {
                 Title = "Testversion – mit Wasserzeichen erstellen?",
-                Message = $"Es ist keine gültige Lizenz vorhanden ({license.Title}). Das Programm arbeitet als Testversion: {_d.Trial.RemainingText}.",
+                Message = $"Es ist keine gültige Lizenz vorhanden ({license.Title}). Das Programm arbeitet als Testversion: {_dependencies.Trial.RemainingText}.",
                 Kind = DialogKind.Information,
                 Items = new[]
                 {
@@ -1076,7 +1076,7 @@ public sealed class WorkspaceViewModel : ObservableObject
         }
         catch (XRechnungException ex)
         {
-            _d.Dialogs.ShowMessage("Anhänge prüfen", ex.UserMessage, DialogKind.Warning);
+            _dependencies.Dialogs.ShowMessage("Anhänge prüfen", ex.UserMessage, DialogKind.Warning);
             return;
         }
 
@@ -1086,16 +1086,16 @@ public sealed class WorkspaceViewModel : ObservableObject
         // out of date.
         if (File.Exists(outputPath))
         {
-            if (_d.Settings.Current.ExistingOutputFile == ExistingFileBehavior.CreateUniqueName)
+            if (_dependencies.Settings.Current.ExistingOutputFile == ExistingFileBehavior.CreateUniqueName)
             {
                 // With the unique-name setting, only the local path changes; OutputFileName in the
                 // field stays as the user typed it.
                 outputPath = PathRules.MakeUniqueFilePath(outputPath);
-                _d.Notifications.Notify($"Die Datei existiert bereits – gespeichert wird als „{Path.GetFileName(outputPath)}“.", NotificationKind.Info);
+                _dependencies.Notifications.Notify($"Die Datei existiert bereits – gespeichert wird als „{Path.GetFileName(outputPath)}“.", NotificationKind.Info);
             }
             else
             {
-                DialogResponse choice = _d.Dialogs.Show(new DialogRequest
+                DialogResponse choice = _dependencies.Dialogs.Show(new DialogRequest
                 {
                     Title = "Datei existiert bereits",
                     Message = $"Im Ausgabeordner gibt es bereits die Datei „{Path.GetFileName(outputPath)}“. Wie möchten Sie fortfahren?",
@@ -1119,7 +1119,7 @@ public sealed class WorkspaceViewModel : ObservableObject
             }
         }
 
-        AppSettings settings = _d.Settings.Current;
+        AppSettings settings = _dependencies.Settings.Current;
 
         // Testversion: eingebettete PDFs bekommen ein sichtbares Wasserzeichen.
         string? trialDirectory = null;
@@ -1146,13 +1146,13 @@ public sealed class WorkspaceViewModel : ObservableObject
                 IsProcessing = false;
                 TryDeleteDirectory(trialDirectory);
                 UserFacingError error = FileErrorTranslator.Translate(ex, null, "Wasserzeichen einfügen");
-                _d.Logger.Warning("Testversion: Wasserzeichen nicht möglich – " + error.Message);
-                _d.Dialogs.ShowMessage("Wasserzeichen nicht möglich", error.Message, DialogKind.Warning);
+                _dependencies.Logger.Warning("Testversion: Wasserzeichen nicht möglich – " + error.Message);
+                _dependencies.Dialogs.ShowMessage("Wasserzeichen nicht möglich", error.Message, DialogKind.Warning);
                 return;
             }
         }
 
-        var processor = new InvoiceProcessor(_d.FileCommitter);
+        var processor = new InvoiceProcessor(_dependencies.FileCommitter);
         var request = new ProcessingRequest
         {
             Invoice = invoice,
@@ -1214,14 +1214,14 @@ public sealed class WorkspaceViewModel : ObservableObject
         {
             // A trial creation is only counted when the run succeeds; failed or cancelled runs use
             // up nothing.
-            _d.Trial.RecordCreation();
+            _dependencies.Trial.RecordCreation();
             trialNote = "Erstellt mit der Testversion: Die eingebetteten PDF-Dateien tragen das Wasserzeichen „TESTVERSION“. Verbleibend: " +
-                        _d.Trial.RemainingText + ".";
+                        _dependencies.Trial.RemainingText + ".";
         }
 
-        HistoryEntry entry = _d.History.Build(invoice, planned, outcome, deletion, trial);
-        _d.History.Record(entry);
-        _d.Logger.Log(outcome.IsSuccess ? LogLevel.Info : LogLevel.Warning,
+        HistoryEntry entry = _dependencies.History.Build(invoice, planned, outcome, deletion, trial);
+        _dependencies.History.Record(entry);
+        _dependencies.Logger.Log(outcome.IsSuccess ? LogLevel.Info : LogLevel.Warning,
             $"Verarbeitung {outcome.Status}: {invoice.FileName} → {Path.GetFileName(outcome.OutputPath)} ({planned.Count} Anhänge, {Display.Duration(outcome.Duration)}).");
 
         IsProcessing = false;
@@ -1254,7 +1254,7 @@ public sealed class WorkspaceViewModel : ObservableObject
 
             PdfWatermarkResult watermarked = PdfWatermarker.Apply(item.Source.FilePath, target, item.Source.Sha256);
 
-            var clone = new Core.AttachmentHandling.AttachmentSource(
+            var clone = new AttachmentSource(
                 target,
                 watermarked.Length,
                 watermarked.Sha256,
@@ -1287,21 +1287,21 @@ public sealed class WorkspaceViewModel : ObservableObject
         DeletionDecision decision = SourceDeletionService.Evaluate(outcome, settings, protectedTrail);
         if (!decision.Allowed)
         {
-            _d.Notifications.Notify("Die Quelldateien wurden nicht gelöscht, da nicht alle Sicherheitsbedingungen erfüllt waren.", NotificationKind.Warning);
+            _dependencies.Notifications.Notify("Die Quelldateien wurden nicht gelöscht, da nicht alle Sicherheitsbedingungen erfüllt waren.", NotificationKind.Warning);
             return new DeletionReport(DeletionStatus.Skipped, Array.Empty<FileDeletionResult>(),
                 "Nicht gelöscht: " + string.Join(" ", decision.UnmetConditions));
         }
 
         if (settings.ConfirmBeforeDelete)
         {
-            DialogResponse confirm = _d.Dialogs.Show(new DialogRequest
+            DialogResponse confirm = _dependencies.Dialogs.Show(new DialogRequest
             {
                 Title = "Quelldateien löschen?",
                 Message = "Die neue XRechnung wurde erstellt, erneut eingelesen und geprüft (XML, Struktur, Anhänge, Schema)." +
                           Environment.NewLine + Environment.NewLine +
                           "Folgende Dateien werden an ihrem ursprünglichen Speicherort in den Papierkorb verschoben:",
                 Kind = DialogKind.Question,
-                Items = protectedTrail.Select(s => s).ToList(),
+                Items = protectedTrail,
                 Buttons = new[]
                 {
                     new DialogButton("In den Papierkorb verschieben", "yes", IsPrimary: true, IsDanger: true),
@@ -1313,13 +1313,13 @@ public sealed class WorkspaceViewModel : ObservableObject
                 return new DeletionReport(DeletionStatus.DeclinedByUser, Array.Empty<FileDeletionResult>(), "Die Quelldateien wurden auf Wunsch behalten.");
         }
 
-        DeletionReport report = _d.Deletion.DeleteSources(protectedTrail);
+        DeletionReport report = _dependencies.Deletion.DeleteSources(protectedTrail);
         foreach (FileDeletionResult file in report.Files.Where(f => f.Outcome is RecycleOutcome.Failed or RecycleOutcome.NotRecycled))
         {
-            _d.Logger.Warning("Quelldatei nicht gelöscht: " + Path.GetFileName(file.Path) + " – " + file.Message);
+            _dependencies.Logger.Warning("Quelldatei nicht gelöscht: " + Path.GetFileName(file.Path) + " – " + file.Message);
         }
         // Partial or failed deletion is reported. Individual failures were already logged above.
-        if (report.Status != DeletionStatus.Deleted) _d.Notifications.Notify(report.Summary, NotificationKind.Warning);
+        if (report.Status != DeletionStatus.Deleted) _dependencies.Notifications.Notify(report.Summary, NotificationKind.Warning);
         return report;
     }
 
@@ -1327,19 +1327,19 @@ public sealed class WorkspaceViewModel : ObservableObject
     {
         try
         {
-            switch (_d.Settings.Current.AfterSuccess)
+            switch (_dependencies.Settings.Current.AfterSuccess)
             {
                 case AfterSuccessAction.OpenOutputFolder:
-                    _d.Shell.OpenFolder(Path.GetDirectoryName(outputPath)!);
+                    _dependencies.Shell.OpenFolder(Path.GetDirectoryName(outputPath)!);
                     break;
                 case AfterSuccessAction.ShowFileInExplorer:
-                    _d.Shell.ShowInExplorer(outputPath);
+                    _dependencies.Shell.ShowInExplorer(outputPath);
                     break;
             }
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
-            _d.Logger.Warning("Explorer konnte nicht geöffnet werden.", ex);
+            _dependencies.Logger.Warning("Explorer konnte nicht geöffnet werden.", ex);
         }
     }
 
@@ -1354,10 +1354,10 @@ public sealed class WorkspaceViewModel : ObservableObject
         if (Result == null) return;
         if (!Directory.Exists(Result.OutputDirectory))
         {
-            _d.Notifications.Notify("Der Ausgabeordner ist nicht mehr vorhanden.", NotificationKind.Warning);
+            _dependencies.Notifications.Notify("Der Ausgabeordner ist nicht mehr vorhanden.", NotificationKind.Warning);
             return;
         }
-        _d.Shell.OpenFolder(Result.OutputDirectory);
+        _dependencies.Shell.OpenFolder(Result.OutputDirectory);
     }
 
     private void ShowOutputFile()
@@ -1365,10 +1365,10 @@ public sealed class WorkspaceViewModel : ObservableObject
         if (Result == null) return;
         if (!File.Exists(Result.OutputPath))
         {
-            _d.Notifications.Notify("Die erstellte Datei ist nicht mehr vorhanden.", NotificationKind.Warning);
+            _dependencies.Notifications.Notify("Die erstellte Datei ist nicht mehr vorhanden.", NotificationKind.Warning);
             return;
         }
-        _d.Shell.ShowInExplorer(Result.OutputPath);
+        _dependencies.Shell.ShowInExplorer(Result.OutputPath);
     }
 
     /// <summary>Wiederholung nach Fehler oder Abbruch.</summary>
@@ -1430,16 +1430,16 @@ public sealed class WorkspaceViewModel : ObservableObject
     private void RememberDirectory(string filePath, Action<AppSettings, string> assign)
     {
         // Nothing is saved while remembering folders is turned off.
-        if (!_d.Settings.Current.RememberLastDirectories) return;
+        if (!_dependencies.Settings.Current.RememberLastDirectories) return;
         string? dir = Path.GetDirectoryName(filePath);
-        if (dir != null) _d.Settings.Update(s => assign(s, dir));
+        if (dir != null) _dependencies.Settings.Update(s => assign(s, dir));
     }
 
     /// <summary>
     /// Gives no start folder when remembering is off or the remembered folder no longer exists.
     /// </summary>
     private string? InitialDirectory(string? remembered) =>
-        !_d.Settings.Current.RememberLastDirectories || remembered == null || !Directory.Exists(remembered) ? null : remembered;
+        !_dependencies.Settings.Current.RememberLastDirectories || remembered == null || !Directory.Exists(remembered) ? null : remembered;
 
     private void RefreshCommands()
     {
