@@ -37,33 +37,33 @@ public static class ValidationReportBuilder
     private static readonly CultureInfo German = CultureInfo.GetCultureInfo("de-DE");
 
     /// <summary>Führt alle Prüfungen zusammen und bestimmt das Gesamtergebnis.</summary>
-    public static ValidationReport Build(ValidationInputs v)
+    public static ValidationReport Build(ValidationInputs inputs)
     {
         // The attachment rules run once per document and are shared by the three checks that split
         // output findings against input findings.
-        var inputRules = AttachmentRules.Check(v.Input);
-        var outputRules = AttachmentRules.Check(v.Output);
+        var inputRules = AttachmentRules.Check(inputs.Input);
+        var outputRules = AttachmentRules.Check(inputs.Output);
         // The order of this list is the order of the checks in the report.
         var checks = new List<ValidationCheck>
         {
-            CheckWellFormed(v),
-            CheckStructure(v),
-            CheckNamespaces(v),
-            CheckElementOrder(v),
-            CheckEmbeddedDocuments(v, inputRules, outputRules),
-            CheckBase64(v),
+            CheckWellFormed(inputs),
+            CheckStructure(inputs),
+            CheckNamespaces(inputs),
+            CheckElementOrder(inputs),
+            CheckEmbeddedDocuments(inputs, inputRules, outputRules),
+            CheckBase64(inputs),
             CheckRuleSubset("mime-types", "MIME-Typen",
                 "Alle eingebetteten Dokumente haben einen zulässigen MIME-Typ (BR-CL-24); neue Anhänge: application/pdf.",
                 ["BR-CL-24", "UBL-DT-06", "UBL-DT-07"], inputRules, outputRules),
             CheckRuleSubset("unique-references", "Eindeutige Dokumentreferenzen",
                 "Alle Dokumentreferenz-IDs (BT-122) und Dateinamen (BR-DE-22) sind eindeutig.",
                 ["BR-52", "ADR-ID-UNIQUE", "BR-DE-22"], inputRules, outputRules),
-            CheckIntegrity(v),
-            CheckSchema(v),
+            CheckIntegrity(inputs),
+            CheckSchema(inputs),
         };
         // The schema label comes from the input syntax. Output syntax matches it unless the
         // structure check already failed on a format change.
-        return new ValidationReport(checks, SchemaLabel(v.Input));
+        return new ValidationReport(checks, SchemaLabel(inputs.Input));
     }
 
     /// <summary>
@@ -77,33 +77,33 @@ public static class ValidationReportBuilder
             ? "dem offiziellen UN/CEFACT-CII-Schema D16B"
             : "dem offiziellen UBL-2.1-Schema (OASIS)";
 
-    private static ValidationCheck CheckWellFormed(ValidationInputs v)
+    private static ValidationCheck CheckWellFormed(ValidationInputs inputs)
     {
-        if (!v.Output.IsWellFormed)
+        if (!inputs.Output.IsWellFormed)
         {
             return new ValidationCheck("xml-wellformed", "XML wohlgeformt", CheckStatus.Failed,
                 "Die erzeugte Datei ist kein wohlgeformtes XML.",
-                v.Output.Issues.Where(i => i.Code.StartsWith("XML-", StringComparison.Ordinal))
+                inputs.Output.Issues.Where(i => i.Code.StartsWith("XML-", StringComparison.Ordinal))
                     .Select(i => i.Message).ToList());
         }
         return new ValidationCheck("xml-wellformed", "XML wohlgeformt", CheckStatus.Passed,
             "Die Datei ist wohlgeformtes XML (UTF-8).");
     }
 
-    private static ValidationCheck CheckStructure(ValidationInputs v)
+    private static ValidationCheck CheckStructure(ValidationInputs inputs)
     {
         // ATT-BASE64 is also listed here, so a bad Base64 payload fails both this check and the
         // Base64 check. STRUCT-UNEXPECTED likewise fails element order as well.
         string[] structuralCodes =
             ["STRUCT-MANDATORY", "STRUCT-EMPTY", "STRUCT-UNEXPECTED", "STRUCT-TEXT", "ATT-BASE64"];
-        var structural = v.Output.Issues.Where(i => structuralCodes.Contains(i.Code)).ToList();
+        var structural = inputs.Output.Issues.Where(i => structuralCodes.Contains(i.Code)).ToList();
 
         // A format change takes precedence over structural findings and is reported without
         // details.
-        if (v.Output.Format != v.Input.Format)
+        if (inputs.Output.Format != inputs.Input.Format)
         {
             return new ValidationCheck("structure", "Dokumentstruktur", CheckStatus.Failed,
-                $"Das Dokumentformat hat sich verändert ({v.Input.FormatDisplayName} → {v.Output.FormatDisplayName}).");
+                $"Das Dokumentformat hat sich verändert ({inputs.Input.FormatDisplayName} → {inputs.Output.FormatDisplayName}).");
         }
         if (structural.Count > 0)
         {
@@ -111,53 +111,53 @@ public static class ValidationReportBuilder
                 "Die Dokumentstruktur ist fehlerhaft.", structural.Select(p => p.Message).ToList());
         }
         return new ValidationCheck("structure", "Dokumentstruktur", CheckStatus.Passed,
-            v.Output.FormatDisplayName + " mit allen Pflichtstrukturen.");
+            inputs.Output.FormatDisplayName + " mit allen Pflichtstrukturen.");
     }
 
-    private static ValidationCheck CheckNamespaces(ValidationInputs v)
+    private static ValidationCheck CheckNamespaces(ValidationInputs inputs)
     {
-        if (v.Output.RootNamespace != v.Input.RootNamespace || v.Output.RootLocalName != v.Input.RootLocalName)
+        if (inputs.Output.RootNamespace != inputs.Input.RootNamespace || inputs.Output.RootLocalName != inputs.Input.RootLocalName)
         {
             return new ValidationCheck("namespaces", "XML-Namespaces", CheckStatus.Failed,
                 "Der Namespace des Wurzelelements hat sich verändert.");
         }
         // Namespace declarations are not compared on their own here. Any difference in invoice
         // data therefore fails this check as well as the integrity check.
-        if (!v.Integrity.InvoiceDataUnchanged)
+        if (!inputs.Integrity.InvoiceDataUnchanged)
         {
             return new ValidationCheck("namespaces", "XML-Namespaces", CheckStatus.Failed,
                 "Namespace-Deklarationen konnten nicht als unverändert bestätigt werden.",
-                v.Integrity.FirstDifference is { } difference ? [difference] : []);
+                inputs.Integrity.FirstDifference is { } difference ? [difference] : []);
         }
         return new ValidationCheck("namespaces", "XML-Namespaces", CheckStatus.Passed,
-            v.Input.Syntax == InvoiceSyntax.Cii
+            inputs.Input.Syntax == InvoiceSyntax.Cii
                 ? "Alle Namespace-Deklarationen sind unverändert; neue Elemente verwenden den CII-Namespace ram."
                 : "Alle Namespace-Deklarationen sind unverändert; neue Elemente verwenden die UBL-Namespaces cac und cbc.");
     }
 
-    private static ValidationCheck CheckElementOrder(ValidationInputs v)
+    private static ValidationCheck CheckElementOrder(ValidationInputs inputs)
     {
-        var findings = v.Output.Issues
+        var findings = inputs.Output.Issues
             .Where(i => i.Code is "STRUCT-ORDER" or "STRUCT-UNEXPECTED")
             .ToList();
         if (findings.Count == 0)
         {
             return new ValidationCheck("element-order", "Elementreihenfolge", CheckStatus.Passed,
-                "Die Reihenfolge der Elemente entspricht " + SchemaDescription(v.Input) +
+                "Die Reihenfolge der Elemente entspricht " + SchemaDescription(inputs.Input) +
                 "; die neuen Dokumentreferenzen stehen an der vorgeschriebenen Position.");
         }
         return new ValidationCheck("element-order", "Elementreihenfolge", CheckStatus.Failed,
-            "Die Elementreihenfolge entspricht nicht dem " + SchemaLabel(v.Input) + ".",
+            "Die Elementreihenfolge entspricht nicht dem " + SchemaLabel(inputs.Input) + ".",
             findings.Select(i => i.Message).ToList());
     }
 
     private static ValidationCheck CheckEmbeddedDocuments(
-        ValidationInputs v,
+        ValidationInputs inputs,
         IReadOnlyList<Issue> inputRules,
         IReadOnlyList<Issue> outputRules)
     {
         var details = new List<string>();
-        foreach (var check in v.Integrity.NewAttachments)
+        foreach (var check in inputs.Integrity.NewAttachments)
         {
             details.Add(check.Found && check.ContentMatches
                 ? $"{check.DocumentId} „{check.FileName}“: {ByteSize.Format(check.DecodedLength)}, SHA-256 identisch mit der PDF-Datei"
@@ -165,16 +165,16 @@ public static class ValidationReportBuilder
         }
         // The output must hold the original attachments plus every planned one. For example, 2
         // existing and 3 planned require exactly 5.
-        var expectedCount = v.Input.EmbeddedAttachmentCount + v.Planned.Count;
-        var countOk = v.Output.EmbeddedAttachmentCount == expectedCount;
-        if (!countOk) details.Add($"Erwartet wurden {expectedCount} eingebettete Dokumente, gefunden {v.Output.EmbeddedAttachmentCount}.");
+        var expectedCount = inputs.Input.EmbeddedAttachmentCount + inputs.Planned.Count;
+        var countOk = inputs.Output.EmbeddedAttachmentCount == expectedCount;
+        if (!countOk) details.Add($"Erwartet wurden {expectedCount} eingebettete Dokumente, gefunden {inputs.Output.EmbeddedAttachmentCount}.");
 
         string[] softCodes = ["UBL-SR-33", "ATT-EMPTY", "ATT-PDF-SIGNATURE", "ATT-MULTIPLE"];
         var (owned, preexisting) = Split(outputRules.Where(i => softCodes.Contains(i.Code)), inputRules);
 
         // Any soft finding that is new in the output fails the check, even when every attachment
         // verified. Preexisting soft findings lead to Warning further below.
-        if (!v.Integrity.AllAttachmentsVerified || !countOk || owned.Count > 0)
+        if (!inputs.Integrity.AllAttachmentsVerified || !countOk || owned.Count > 0)
         {
             // Owned soft findings appear in the details only on this failure path; the passing
             // paths never show them.
@@ -182,10 +182,10 @@ public static class ValidationReportBuilder
             return new ValidationCheck("embedded-documents", "Eingebettete PDF-Dokumente", CheckStatus.Failed,
                 "Nicht alle neuen Anhänge konnten byte-genau bestätigt werden.", details);
         }
-        var noun = v.Planned.Count == 1 ? "1 neuer Anhang ist" : $"{v.Planned.Count} neue Anhänge sind";
+        var noun = inputs.Planned.Count == 1 ? "1 neuer Anhang ist" : $"{inputs.Planned.Count} neue Anhänge sind";
         // The existing-attachment sentence starts with a space so it can be appended directly to
         // the summary; with no existing attachments it is empty.
-        var existing = v.Input.EmbeddedAttachmentCount switch
+        var existing = inputs.Input.EmbeddedAttachmentCount switch
         {
             0 => string.Empty,
             1 => " 1 bereits vorhandener Anhang ist unverändert erhalten.",
@@ -202,14 +202,14 @@ public static class ValidationReportBuilder
         return new ValidationCheck("embedded-documents", "Eingebettete PDF-Dokumente", CheckStatus.Passed, passedSummary, details);
     }
 
-    private static ValidationCheck CheckBase64(ValidationInputs v)
+    private static ValidationCheck CheckBase64(ValidationInputs inputs)
     {
         // Only the first Base64 finding is reported, even when several attachments are affected.
-        var failed = v.Output.Issues.FirstOrDefault(i => i.Code == "ATT-BASE64");
+        var failed = inputs.Output.Issues.FirstOrDefault(i => i.Code == "ATT-BASE64");
         return failed is not null
             ? new ValidationCheck("base64", "Base64-Kodierung", CheckStatus.Failed, failed.Message)
             : new ValidationCheck("base64", "Base64-Kodierung", CheckStatus.Passed,
-                $"Alle {v.Output.EmbeddedAttachmentCount} eingebetteten Dokumente sind gültig Base64-kodiert und dekodierbar.");
+                $"Alle {inputs.Output.EmbeddedAttachmentCount} eingebetteten Dokumente sind gültig Base64-kodiert und dekodierbar.");
     }
 
     private static ValidationCheck CheckRuleSubset(
@@ -237,26 +237,26 @@ public static class ValidationReportBuilder
         return new ValidationCheck(id, title, CheckStatus.Passed, passedSummary);
     }
 
-    private static ValidationCheck CheckIntegrity(ValidationInputs v)
+    private static ValidationCheck CheckIntegrity(ValidationInputs inputs)
     {
-        if (v.Integrity.InvoiceDataUnchanged)
+        if (inputs.Integrity.InvoiceDataUnchanged)
         {
             return new ValidationCheck("integrity", "Rechnungsdaten unverändert", CheckStatus.Passed,
-                string.Create(German, $"Alle {v.Integrity.ComparedNodes:N0} Elemente, Attribute und Texte der Ausgangsrechnung sind unverändert übernommen (Beträge, Positionen, Steuern, Zahlungsbedingungen)."));
+                string.Create(German, $"Alle {inputs.Integrity.ComparedNodes:N0} Elemente, Attribute und Texte der Ausgangsrechnung sind unverändert übernommen (Beträge, Positionen, Steuern, Zahlungsbedingungen)."));
         }
         return new ValidationCheck("integrity", "Rechnungsdaten unverändert", CheckStatus.Failed,
             "Die Ausgabe weicht von der Ausgangsrechnung ab.",
-            v.Integrity.FirstDifference is { } difference ? [difference] : []);
+            inputs.Integrity.FirstDifference is { } difference ? [difference] : []);
     }
 
-    private static ValidationCheck CheckSchema(ValidationInputs v)
+    private static ValidationCheck CheckSchema(ValidationInputs inputs)
     {
-        var schema = v.OutputSchema;
-        var title = SchemaLabel(v.Input) + " (XSD)";
+        var schema = inputs.OutputSchema;
+        var title = SchemaLabel(inputs.Input) + " (XSD)";
         if (schema.IsValid)
         {
             return new ValidationCheck("schema", title, CheckStatus.Passed,
-                "Die Datei ist gültig gegen " + SchemaDescription(v.Input) + " (lokal mitgeliefert).");
+                "Die Datei ist gültig gegen " + SchemaDescription(inputs.Input) + " (lokal mitgeliefert).");
         }
         var messages = schema.Errors.Select(e => e.ToString()).ToList();
         if (schema.FatalError is not null) messages.Insert(0, schema.FatalError);
@@ -266,7 +266,7 @@ public static class ValidationReportBuilder
 
         // Schemaverstöße, die schon in der Ausgangsrechnung vorhanden waren, sind ein
         // Mangel der Eingabe, nicht der Anhänge.
-        if (v.InputSchema is { IsValid: false } inputSchema &&
+        if (inputs.InputSchema is { IsValid: false } inputSchema &&
             schema.TotalErrorCount <= inputSchema.TotalErrorCount)
         {
             return new ValidationCheck("schema", title, CheckStatus.Warning,
@@ -274,7 +274,7 @@ public static class ValidationReportBuilder
                 messages);
         }
         return new ValidationCheck("schema", title, CheckStatus.Failed,
-            "Die Datei ist nicht gültig gegen das " + SchemaLabel(v.Input) + ".", messages);
+            "Die Datei ist nicht gültig gegen das " + SchemaLabel(inputs.Input) + ".", messages);
     }
 
     /// <summary>Teilt Befunde der Ausgabe danach auf, ob sie schon im Original vorhanden waren.</summary>

@@ -159,10 +159,10 @@ public sealed class AttachmentEmbedder
     /// Verarbeitungsanweisungen zwischen den Container-Kindelementen werden zurückgestellt
     /// und vor dem nächsten Kindelement bzw. dem Container-Ende ausgegeben.
     /// </summary>
-    private static void Copy(CopyState s)
+    private static void Copy(CopyState state)
     {
-        XmlReader reader = s.Reader;
-        XmlWriter writer = s.Writer;
+        XmlReader reader = state.Reader;
+        XmlWriter writer = state.Writer;
 
         // Puffer für das tranchenweise Übernehmen von Textinhalten.
         char[] chunk = ArrayPool<char>.Shared.Rent(CharBufferSize + 1);
@@ -175,8 +175,8 @@ public sealed class AttachmentEmbedder
                 // Cancellation and progress are checked every 1024 nodes, not on every node.
                 if ((++iteration & 0x3FF) == 0)
                 {
-                    s.CancellationToken.ThrowIfCancellationRequested();
-                    s.ReportProgress();
+                    state.CancellationToken.ThrowIfCancellationRequested();
+                    state.ReportProgress();
                 }
 
                 int depth = reader.Depth;
@@ -189,9 +189,9 @@ public sealed class AttachmentEmbedder
                     case XmlNodeType.Element:
                         // The container child is handled before its start tag is written, so
                         // attachments inserted here precede the element.
-                        if (s.IsContainerChildLevel(depth))
+                        if (state.IsContainerChildLevel(depth))
                         {
-                            OnContainerChildStart(s);
+                            OnContainerChildStart(state);
                         }
 
                         writer.WriteStartElement(reader.Prefix, reader.LocalName, reader.NamespaceURI);
@@ -205,17 +205,17 @@ public sealed class AttachmentEmbedder
 
                         // Runs after the start tag is written. An empty element produces no
                         // EndElement node, so isEmpty has to be considered here.
-                        s.Target.OnElementStart(s, depth, reader.NamespaceURI, reader.LocalName, reader.IsEmptyElement);
+                        state.Target.OnElementStart(state, depth, reader.NamespaceURI, reader.LocalName, reader.IsEmptyElement);
                         break;
                     case XmlNodeType.EndElement:
                         // The container end is handled before its end tag is written, so
                         // references inserted at the end still land inside the container.
-                        if (s.InContainer && depth == s.Target.ContainerDepth)
+                        if (state.InContainer && depth == state.Target.ContainerDepth)
                         {
-                            OnContainerEnd(s);
+                            OnContainerEnd(state);
                         }
 
-                        s.Target.OnElementEnd(s, depth, reader.NamespaceURI, reader.LocalName);
+                        state.Target.OnElementEnd(state, depth, reader.NamespaceURI, reader.LocalName);
                         // WriteFullEndElement keeps the source's explicit start/end pair.
                         // Self-closing source elements are already closed through IsEmptyElement.
                         writer.WriteFullEndElement();
@@ -223,7 +223,7 @@ public sealed class AttachmentEmbedder
                     case XmlNodeType.Text:
                         // Only whitespace, comments and processing instructions are deferred
                         // between container children. Any text there is rejected.
-                        if (s.IsContainerChildLevel(depth))
+                        if (state.IsContainerChildLevel(depth))
                         {
                             // Text zwischen den Kindelementen des Containers ist schemawidrig.
                             throw new InvoiceStructureException(
@@ -231,10 +231,10 @@ public sealed class AttachmentEmbedder
                                 $"Unerwarteter Text zwischen den Elementen ({SecureXml.DescribePosition(reader)}).");
                         }
 
-                        CopyTextValue(s, chunk);
+                        CopyTextValue(state, chunk);
                         break;
                     case XmlNodeType.CDATA:
-                        if (s.IsContainerChildLevel(depth))
+                        if (state.IsContainerChildLevel(depth))
                         {
                             throw new InvoiceStructureException(
                                 "EMBED-ROOT-TEXT",
@@ -249,33 +249,33 @@ public sealed class AttachmentEmbedder
                     case XmlNodeType.SignificantWhitespace:
                         // Significant whitespace is stored as plain whitespace. DetermineIndent
                         // looks only for the Whitespace type.
-                        if (s.IsContainerChildLevel(depth))
+                        if (state.IsContainerChildLevel(depth))
                         {
                             // Whitespace zwischen den Container-Kindelementen wird zurückgestellt
                             // und gibt die Einrückung der einzufügenden Anhänge vor.
-                            s.PendingTrivia.Add(new Trivia(XmlNodeType.Whitespace, null, reader.Value));
+                            state.PendingTrivia.Add(new Trivia(XmlNodeType.Whitespace, null, reader.Value));
                         }
                         else
                         {
-                            WriteWhitespace(s, reader.Value);
+                            WriteWhitespace(state, reader.Value);
                         }
 
                         break;
                     case XmlNodeType.Comment:
-                        if (s.IsContainerChildLevel(depth))
+                        if (state.IsContainerChildLevel(depth))
                         {
-                            s.PendingTrivia.Add(new Trivia(XmlNodeType.Comment, null, reader.Value));
+                            state.PendingTrivia.Add(new Trivia(XmlNodeType.Comment, null, reader.Value));
                         }
                         else
                         {
-                            writer.WriteComment(ApplyNewLineStyle(s, reader.Value));
+                            writer.WriteComment(ApplyNewLineStyle(state, reader.Value));
                         }
 
                         break;
                     case XmlNodeType.ProcessingInstruction:
-                        if (s.IsContainerChildLevel(depth))
+                        if (state.IsContainerChildLevel(depth))
                         {
-                            s.PendingTrivia.Add(new Trivia(XmlNodeType.ProcessingInstruction, reader.Name, reader.Value));
+                            state.PendingTrivia.Add(new Trivia(XmlNodeType.ProcessingInstruction, reader.Name, reader.Value));
                         }
                         else
                         {
@@ -322,10 +322,10 @@ public sealed class AttachmentEmbedder
             : $"version=\"{version}\" encoding=\"UTF-8\" standalone=\"{standalone}\"";
     }
 
-    private static void OnContainerChildStart(CopyState s)
+    private static void OnContainerChildStart(CopyState state)
     {
-        XmlReader reader = s.Reader;
-        InsertionTarget target = s.Target;
+        XmlReader reader = state.Reader;
+        InsertionTarget target = state.Target;
         int childIndex = target.IndexOf(reader.NamespaceURI, reader.LocalName);
 
         if (childIndex < 0)
@@ -337,7 +337,7 @@ public sealed class AttachmentEmbedder
 
         // Equal indices are allowed so that a schema element may repeat. Only going back to an
         // earlier index violates the schema order.
-        if (childIndex < s.LastChildIndex)
+        if (childIndex < state.LastChildIndex)
         {
             throw new InvoiceStructureException(
                 "EMBED-ORDER",
@@ -346,16 +346,16 @@ public sealed class AttachmentEmbedder
 
         // The indent is taken once, from the whitespace before the first container child. It is
         // reused for every later insertion.
-        s.ChildIndent ??= DetermineIndent(s.PendingTrivia);
+        state.ChildIndent ??= DetermineIndent(state.PendingTrivia);
 
         // References go in before the first child whose schema index is greater than the reference
         // index. Children with the reference index itself, which are existing references, are kept
         // in front of the new ones.
-        if (!s.Inserted && childIndex > target.ReferenceIndex)
+        if (!state.Inserted && childIndex > target.ReferenceIndex)
         {
             // In UBL the references may not be the first root child. If no child has been seen
             // yet, the result would lack required elements.
-            if (target.RequiresPrecedingElement && s.LastChildIndex < 0)
+            if (target.RequiresPrecedingElement && state.LastChildIndex < 0)
             {
                 // Es gibt keine schemakonforme Einfügeposition; das Ergebnis wäre wegen
                 // fehlender Pflicht-Unterelemente kein gültiges Dokument.
@@ -366,25 +366,25 @@ public sealed class AttachmentEmbedder
 
             // This records the line of the child before which the references are inserted, or 0 if
             // the reader has no line information.
-            s.InsertionLine = reader is IXmlLineInfo info ? info.LineNumber : 0;
-            WriteAttachments(s);
-            s.Inserted = true;
+            state.InsertionLine = reader is IXmlLineInfo info ? info.LineNumber : 0;
+            WriteAttachments(state);
+            state.Inserted = true;
         }
 
         // Attachments are written before the pending trivia. The whitespace and comments that
         // preceded this child therefore stay directly in front of it, and the references follow
         // the previous child.
-        FlushTrivia(s);
-        s.LastChildIndex = childIndex;
+        FlushTrivia(state);
+        state.LastChildIndex = childIndex;
     }
 
-    private static void OnContainerEnd(CopyState s)
+    private static void OnContainerEnd(CopyState state)
     {
-        if (!s.Inserted)
+        if (!state.Inserted)
         {
             // For UBL, reaching the end of the root without a later child means that the elements
             // required after the references are missing.
-            if (!s.Target.CanInsertAtEnd)
+            if (!state.Target.CanInsertAtEnd)
             {
                 // Nach den Dokumentreferenzen müssen Pflichtelemente folgen; fehlen sie,
                 // ist die Rechnung unvollständig.
@@ -396,35 +396,35 @@ public sealed class AttachmentEmbedder
 
             // The closing-tag variant applies only if no child has set the indent yet, which means
             // the container had no child elements.
-            s.ChildIndent ??= DetermineIndent(s.PendingTrivia, closingTag: true);
-            s.InsertionLine = s.Reader is IXmlLineInfo info ? info.LineNumber : 0;
-            WriteAttachments(s);
-            s.Inserted = true;
+            state.ChildIndent ??= DetermineIndent(state.PendingTrivia, closingTag: true);
+            state.InsertionLine = state.Reader is IXmlLineInfo info ? info.LineNumber : 0;
+            WriteAttachments(state);
+            state.Inserted = true;
         }
 
-        FlushTrivia(s);
-        s.InContainer = false;
+        FlushTrivia(state);
+        state.InContainer = false;
     }
 
-    private static void FlushTrivia(CopyState s)
+    private static void FlushTrivia(CopyState state)
     {
-        foreach (Trivia trivia in s.PendingTrivia)
+        foreach (Trivia trivia in state.PendingTrivia)
         {
             switch (trivia.Type)
             {
                 case XmlNodeType.Comment:
-                    s.Writer.WriteComment(ApplyNewLineStyle(s, trivia.Value!));
+                    state.Writer.WriteComment(ApplyNewLineStyle(state, trivia.Value!));
                     break;
                 case XmlNodeType.ProcessingInstruction:
-                    s.Writer.WriteProcessingInstruction(trivia.Name!, trivia.Value);
+                    state.Writer.WriteProcessingInstruction(trivia.Name!, trivia.Value);
                     break;
                 case XmlNodeType.Whitespace:
-                    WriteWhitespace(s, trivia.Value!);
+                    WriteWhitespace(state, trivia.Value!);
                     break;
             }
         }
 
-        s.PendingTrivia.Clear();
+        state.PendingTrivia.Clear();
     }
 
     /// <summary>
@@ -502,46 +502,46 @@ public sealed class AttachmentEmbedder
     /// Schreibt je Anhang eine Dokumentreferenz im Namensraum der Syntax, eingerückt wie
     /// die Container-Kindelemente.
     /// </summary>
-    private static void WriteAttachments(CopyState s)
+    private static void WriteAttachments(CopyState state)
     {
-        string indent0 = s.ChildIndent ?? string.Empty;
+        string indent0 = state.ChildIndent ?? string.Empty;
         // Without a newline in the source whitespace, the references are written without any line
         // breaks or indentation, matching a single-line invoice.
         string unit = indent0.Length == 0
             ? string.Empty
-            : DetermineIndentUnit(indent0.TrimStart('\n'), s.Target.ContainerDepth + 1);
+            : DetermineIndentUnit(indent0.TrimStart('\n'), state.Target.ContainerDepth + 1);
         string indent1 = indent0.Length == 0 ? string.Empty : indent0 + unit;
         string indent2 = indent1.Length == 0 ? string.Empty : indent1 + unit;
 
-        foreach (PlannedAttachment attachment in s.Attachments)
+        foreach (PlannedAttachment attachment in state.Attachments)
         {
-            s.CancellationToken.ThrowIfCancellationRequested();
-            if (s.Target.Syntax == InvoiceSyntax.Cii)
+            state.CancellationToken.ThrowIfCancellationRequested();
+            if (state.Target.Syntax == InvoiceSyntax.Cii)
             {
-                WriteCiiReference(s, attachment, indent0, indent1);
+                WriteCiiReference(state, attachment, indent0, indent1);
             }
             else
             {
-                WriteUblReference(s, attachment, indent0, indent1, indent2);
+                WriteUblReference(state, attachment, indent0, indent1, indent2);
             }
         }
     }
 
     private static void WriteUblReference(
-        CopyState s, PlannedAttachment attachment, string indent0, string indent1, string indent2)
+        CopyState state, PlannedAttachment attachment, string indent0, string indent1, string indent2)
     {
         const string CacNamespace = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
         const string CbcNamespace = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
 
-        XmlWriter writer = s.Writer;
+        XmlWriter writer = state.Writer;
         // The prefix the document already binds to the namespace is reused. The fallback prefix is
         // declared on the new element by the writer.
         string cac = writer.LookupPrefix(CacNamespace) ?? "cac";
         string cbc = writer.LookupPrefix(CbcNamespace) ?? "cbc";
 
-        WriteWhitespace(s, indent0);
+        WriteWhitespace(state, indent0);
         writer.WriteStartElement(cac, "AdditionalDocumentReference", CacNamespace);
-        WriteWhitespace(s, indent1);
+        WriteWhitespace(state, indent1);
         writer.WriteStartElement(cbc, "ID", CbcNamespace);
         writer.WriteString(attachment.DocumentId);
         writer.WriteEndElement();
@@ -549,24 +549,24 @@ public sealed class AttachmentEmbedder
         string? description = attachment.Description;
         if (!string.IsNullOrEmpty(description))
         {
-            WriteWhitespace(s, indent1);
+            WriteWhitespace(state, indent1);
             writer.WriteStartElement(cbc, "DocumentDescription", CbcNamespace);
             writer.WriteString(description);
             writer.WriteEndElement();
         }
 
-        WriteWhitespace(s, indent1);
+        WriteWhitespace(state, indent1);
         writer.WriteStartElement(cac, "Attachment", CacNamespace);
-        WriteWhitespace(s, indent2);
+        WriteWhitespace(state, indent2);
         writer.WriteStartElement(cbc, "EmbeddedDocumentBinaryObject", CbcNamespace);
         writer.WriteAttributeString("mimeCode", "application/pdf");
         writer.WriteAttributeString("filename", attachment.FileName);
-        WritePdfAsBase64(s, attachment);
+        WritePdfAsBase64(state, attachment);
         writer.WriteEndElement(); // EmbeddedDocumentBinaryObject
-        WriteWhitespace(s, indent1);
+        WriteWhitespace(state, indent1);
         writer.WriteEndElement(); // Attachment
 
-        WriteWhitespace(s, indent0);
+        WriteWhitespace(state, indent0);
         writer.WriteEndElement(); // AdditionalDocumentReference
     }
 
@@ -576,20 +576,20 @@ public sealed class AttachmentEmbedder
     /// (mit <c>mimeCode</c> und <c>filename</c>).
     /// </summary>
     private static void WriteCiiReference(
-        CopyState s, PlannedAttachment attachment, string indent0, string indent1)
+        CopyState state, PlannedAttachment attachment, string indent0, string indent1)
     {
         const string RamNamespace = "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100";
 
-        XmlWriter writer = s.Writer;
+        XmlWriter writer = state.Writer;
         string ram = writer.LookupPrefix(RamNamespace) ?? "ram";
 
-        WriteWhitespace(s, indent0);
+        WriteWhitespace(state, indent0);
         writer.WriteStartElement(ram, "AdditionalReferencedDocument", RamNamespace);
-        WriteWhitespace(s, indent1);
+        WriteWhitespace(state, indent1);
         writer.WriteStartElement(ram, "IssuerAssignedID", RamNamespace);
         writer.WriteString(attachment.DocumentId);
         writer.WriteEndElement();
-        WriteWhitespace(s, indent1);
+        WriteWhitespace(state, indent1);
         writer.WriteStartElement(ram, "TypeCode", RamNamespace);
         writer.WriteString("916");
         writer.WriteEndElement();
@@ -597,20 +597,20 @@ public sealed class AttachmentEmbedder
         string? description = attachment.Description;
         if (!string.IsNullOrEmpty(description))
         {
-            WriteWhitespace(s, indent1);
+            WriteWhitespace(state, indent1);
             writer.WriteStartElement(ram, "Name", RamNamespace);
             writer.WriteString(description);
             writer.WriteEndElement();
         }
 
-        WriteWhitespace(s, indent1);
+        WriteWhitespace(state, indent1);
         writer.WriteStartElement(ram, "AttachmentBinaryObject", RamNamespace);
         writer.WriteAttributeString("mimeCode", "application/pdf");
         writer.WriteAttributeString("filename", attachment.FileName);
-        WritePdfAsBase64(s, attachment);
+        WritePdfAsBase64(state, attachment);
         writer.WriteEndElement(); // AttachmentBinaryObject
 
-        WriteWhitespace(s, indent0);
+        WriteWhitespace(state, indent0);
         writer.WriteEndElement(); // AdditionalReferencedDocument
     }
 
@@ -619,7 +619,7 @@ public sealed class AttachmentEmbedder
     /// Speicher); nach dem Lesen folgt die Prüfung der Gesamtzahl gelesener Bytes und des
     /// SHA-256-Hashes, so dass eine Änderung nach der Anhangsprüfung erkannt wird.
     /// </summary>
-    private static void WritePdfAsBase64(CopyState s, PlannedAttachment attachment)
+    private static void WritePdfAsBase64(CopyState state, PlannedAttachment attachment)
     {
         AttachmentSource source = attachment.Source;
         byte[] bytes = ArrayPool<byte>.Shared.Rent(ByteBufferSize);
@@ -637,19 +637,19 @@ public sealed class AttachmentEmbedder
             // file.
             while ((read = pdf.ReadAtLeast(bytes.AsSpan(0, ByteBufferSize), ByteBufferSize, throwOnEndOfStream: false)) > 0)
             {
-                s.CancellationToken.ThrowIfCancellationRequested();
+                state.CancellationToken.ThrowIfCancellationRequested();
                 hash.AppendData(bytes, 0, read);
-                s.Writer.WriteBase64(bytes, 0, read);
+                state.Writer.WriteBase64(bytes, 0, read);
                 total += read;
-                s.AttachmentBytesWritten += read;
+                state.AttachmentBytesWritten += read;
 
                 // Reports about once per MiB of attachment data. A chunk is at most 48 KiB, so the
                 // masked total drops below the chunk size only in the step that crosses a 1 MiB
                 // boundary. For example, going from 1,040,000 to 1,089,152 bytes gives 40,576 <
                 // 49,152, so progress is reported.
-                if ((s.AttachmentBytesWritten & 0xFFFFF) < read)
+                if ((state.AttachmentBytesWritten & 0xFFFFF) < read)
                 {
-                    s.ReportProgress();
+                    state.ReportProgress();
                 }
             }
 
@@ -673,13 +673,13 @@ public sealed class AttachmentEmbedder
     /// Übernimmt den Textinhalt eines Elements in Tranchen, ohne ihn vollständig in den
     /// Speicher zu laden.
     /// </summary>
-    private static void CopyTextValue(CopyState s, char[] buffer)
+    private static void CopyTextValue(CopyState state, char[] buffer)
     {
-        XmlReader reader = s.Reader;
+        XmlReader reader = state.Reader;
 
         if (!reader.CanReadValueChunk)
         {
-            WriteText(s, reader.Value.AsSpan());
+            WriteText(state, reader.Value.AsSpan());
             return;
         }
 
@@ -699,7 +699,7 @@ public sealed class AttachmentEmbedder
                 carried = 1;
             }
 
-            WriteText(s, buffer.AsSpan(0, length));
+            WriteText(state, buffer.AsSpan(0, length));
 
             if (carried == 1)
             {
@@ -711,7 +711,7 @@ public sealed class AttachmentEmbedder
 
         if (carried == 1)
         {
-            WriteText(s, buffer.AsSpan(0, 1));
+            WriteText(state, buffer.AsSpan(0, 1));
         }
     }
 
@@ -719,9 +719,9 @@ public sealed class AttachmentEmbedder
     /// Schreibt Text des Dokuments: ein im Text enthaltenes CR wird als Zeichenreferenz
     /// geschrieben, Zeilenumbrüche im Zeilenendestil der Quelldatei.
     /// </summary>
-    private static void WriteText(CopyState s, ReadOnlySpan<char> text)
+    private static void WriteText(CopyState state, ReadOnlySpan<char> text)
     {
-        XmlWriter writer = s.Writer;
+        XmlWriter writer = state.Writer;
 
         while (!text.IsEmpty)
         {
@@ -743,7 +743,7 @@ public sealed class AttachmentEmbedder
             {
                 writer.WriteCharEntity('\r');
             }
-            else if (s.NewLineStyle == NewLineStyle.CrLf)
+            else if (state.NewLineStyle == NewLineStyle.CrLf)
             {
                 // WriteRaw bypasses the writer's NewLineHandling, so the CRLF is written literally
                 // rather than with CR entitized.
@@ -773,30 +773,30 @@ public sealed class AttachmentEmbedder
         }
     }
 
-    private static void WriteWhitespace(CopyState s, string whitespace)
+    private static void WriteWhitespace(CopyState state, string whitespace)
     {
         if (whitespace.Length == 0)
         {
             return;
         }
 
-        if (s.NewLineStyle == NewLineStyle.CrLf && whitespace.Contains('\n'))
+        if (state.NewLineStyle == NewLineStyle.CrLf && whitespace.Contains('\n'))
         {
             // The reader delivers line ends as LF. In CrLf style they are restored as raw CRLF so
             // that the writer does not entitize the CR.
-            s.Writer.WriteRaw(whitespace.Replace("\n", "\r\n", StringComparison.Ordinal));
+            state.Writer.WriteRaw(whitespace.Replace("\n", "\r\n", StringComparison.Ordinal));
         }
         else
         {
-            s.Writer.WriteWhitespace(whitespace);
+            state.Writer.WriteWhitespace(whitespace);
         }
     }
 
     /// <summary>
     /// Comment text arrives with LF line ends and is converted to CRLF only for CrLf sources.
     /// </summary>
-    private static string ApplyNewLineStyle(CopyState s, string value) =>
-        s.NewLineStyle == NewLineStyle.CrLf ? value.Replace("\n", "\r\n", StringComparison.Ordinal) : value;
+    private static string ApplyNewLineStyle(CopyState state, string value) =>
+        state.NewLineStyle == NewLineStyle.CrLf ? value.Replace("\n", "\r\n", StringComparison.Ordinal) : value;
 
     /// <summary>Zurückgestellter Whitespace, Kommentar oder Verarbeitungsanweisung auf Container-Kindebene.</summary>
     private readonly record struct Trivia(XmlNodeType Type, string? Name, string? Value);
@@ -965,7 +965,7 @@ public sealed class AttachmentEmbedder
         /// Syntaxabhängige Verfolgung des Element-Starts; bestimmt, wann der Reader
         /// das Container-Element betritt.
         /// </summary>
-        public void OnElementStart(CopyState s, int depth, string namespaceUri, string localName, bool isEmpty)
+        public void OnElementStart(CopyState state, int depth, string namespaceUri, string localName, bool isEmpty)
         {
             if (Syntax == InvoiceSyntax.Ubl)
             {
@@ -973,7 +973,7 @@ public sealed class AttachmentEmbedder
                 {
                     // An empty root leaves InContainer false. No position is found, and Embed then
                     // throws EMBED-NO-POSITION.
-                    s.InContainer = !isEmpty;
+                    state.InContainer = !isEmpty;
                 }
             }
             else
@@ -983,13 +983,13 @@ public sealed class AttachmentEmbedder
                     // The agreement counts as container only inside
                     // rsm:SupplyChainTradeTransaction. The flag is set at depth 1 and cleared when
                     // any depth-1 element ends.
-                    s.InCiiTransaction = !isEmpty &&
+                    state.InCiiTransaction = !isEmpty &&
                         namespaceUri == "urn:un:unece:uncefact:data:standard:CrossIndustryInvoice:100" &&
                         localName == "SupplyChainTradeTransaction";
                     return;
                 }
 
-                if (depth == 2 && s.InCiiTransaction &&
+                if (depth == 2 && state.InCiiTransaction &&
                     namespaceUri == "urn:un:unece:uncefact:data:standard:ReusableAggregateBusinessInformationEntity:100" &&
                     localName == "ApplicableHeaderTradeAgreement")
                 {
@@ -1001,18 +1001,18 @@ public sealed class AttachmentEmbedder
                             "Verkäufer und Käufer fehlen. Die Rechnung ist unvollständig.");
                     }
 
-                    s.InContainer = true;
+                    state.InContainer = true;
                 }
             }
         }
 
-        public void OnElementEnd(CopyState s, int depth, string namespaceUri, string localName)
+        public void OnElementEnd(CopyState state, int depth, string namespaceUri, string localName)
         {
             // Every end at depth 1 closes the transaction scope, including the end of the
             // transaction element itself.
             if (Syntax == InvoiceSyntax.Cii && depth == 1)
             {
-                s.InCiiTransaction = false;
+                state.InCiiTransaction = false;
             }
         }
     }
